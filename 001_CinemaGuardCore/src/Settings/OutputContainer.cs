@@ -1,0 +1,10 @@
+namespace CinemaGuard.Core.Settings;
+
+public enum OutputContainer
+{
+    /// <summary>
+    /// Mp4 is the default value of this enum.
+    /// </summary>
+    Mp4,
+    Mkv
+}
