@@ -219,7 +219,7 @@ public partial class App : Application
 
                     // A review finishes with its files waiting for a window.
                     if (review)
-                        HandOverForReview(items.Where(item => item.Status == MediaStatus.AwaitingReview)
+                        HandOverForReview(items.Where(item => item.Status == MediaStatus.Scanned)
                             .Select(item => item.InputPath).ToList());
                 }
                 else

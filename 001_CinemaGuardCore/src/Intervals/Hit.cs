@@ -8,14 +8,6 @@ public sealed record Hit(double Start, double End, string Label, HitSource Sourc
     public double Duration => End - Start;
 }
 
-/// <summary>Where a hit's span came from.</summary>
-public enum HitSource {
-    Isolated,
-    Distilled,
-    Flagged,
-    WholeCue
-}
-
 /// <summary>A half-open span, in seconds.</summary>
 public readonly record struct TimeRange(double Start, double End) {
     /// <summary>

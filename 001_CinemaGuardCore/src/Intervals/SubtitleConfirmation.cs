@@ -120,8 +120,8 @@ public static class SubtitleConfirmation
         foreach (var (h, l, _, _, _) in counts.OrderBy(p => p.Gap).ThenBy(p => p.Masked).ThenBy(p => p.Mid))
         {
             var source = transcriptHits[h].Source;
-            // The vote key includes the source, so one written occurrence can confirm a transcript
-            // hit and a phonetic hit at once, but never two transcript hits.
+            // The vote key includes the source, so one written occurrence can confirm an English
+            // hit and a multilingual hit at once, but never two hits from one model.
             if (spent.Contains(h) || used.Contains((source, l))) continue;
             spent.Add(h);
             used.Add((source, l));
@@ -147,7 +147,7 @@ public static class SubtitleConfirmation
     }
 
     /// <summary>The hit sources run under the subtitle confirmation.</summary>
-    private static bool Checked(Hit hit) => hit.Source is HitSource.Transcript or HitSource.Phonetic;
+    private static bool Checked(Hit hit) => hit.Source is HitSource.English or HitSource.Multilingual;
 
     /// <summary>The part of a hit's range where the word itself is spoken: the range without its
     /// pads, collapsed to its middle where the pads overlap.</summary>

@@ -4,7 +4,7 @@ namespace CinemaGuard.Core.Phonon;
 
 /// <summary>Turns recognized speech into display cues: recognizer timing, two lines
 /// of 42 characters, a readable pace.</summary>
-public static class CueBuilder
+public static partial class CueBuilder
 {
     public const int CueLineChars = 42;
     public const int CueLines = 2;
@@ -83,112 +83,6 @@ public static class CueBuilder
             EndSeconds = piece.End,
             Text = Layout(piece.Text),
         }).ToList();
-    }
-
-    private static List<List<PhononWord>> AttachWords(List<PhononSegment> segments, List<PhononWord> words)
-    {
-        var result = new List<List<PhononWord>>(segments.Count);
-        // The position is shared across segments, so each word is looked at in order and at most
-        // once.
-        int index = 0;
-        foreach (PhononSegment segment in segments)
-        {
-            var mine = new List<PhononWord>();
-            while (index < words.Count)
-            {
-                PhononWord word = words[index];
-                // Words that end before this segment starts belong to an earlier one.
-                if (word.End <= segment.Start - 0.05)
-                {
-                    index++;
-                    continue;
-                }
-                // A word that sticks out of this segment by more than 0.05 s ends the segment's
-                // list. It stays unconsumed for the next segment.
-                if (word.Start < segment.Start - 0.05 || word.End > segment.End + 0.05)
-                {
-                    break;
-                }
-                mine.Add(word);
-                index++;
-            }
-            string joined = string.Join(" ", mine.Select(word => word.Text));
-            // Words count only when they spell the segment's text exactly. Otherwise the piece
-            // gets none and SplitDense leaves it whole, though the words stay consumed.
-            result.Add(string.Equals(joined, segment.Text, StringComparison.Ordinal) ? mine : new List<PhononWord>());
-        }
-        return result;
-    }
-
-    /// <summary>A cue that cannot hold its words inside the reading limit is cut
-    /// into shorter pieces by word timing, never by gaps.</summary>
-    private static List<Piece> SplitDense(Piece cue, double maxCps)
-    {
-        double pace = Cps(cue.Text, cue.Start, cue.End);
-        // Fewer than two words leaves nothing to split.
-        if (cue.Words.Count < 2 || pace <= maxCps)
-        {
-            return new List<Piece> { cue };
-        }
-        (double Cost, int Length, int Cut)? best = null;
-        for (int cut = 1; cut < cue.Words.Count; cut++)
-        {
-            List<PhononWord> first = cue.Words.Take(cut).ToList();
-            List<PhononWord> second = cue.Words.Skip(cut).ToList();
-            string firstText = string.Join(" ", first.Select(word => word.Text));
-            string secondText = string.Join(" ", second.Select(word => word.Text));
-            // Each half must wrap into at most two lines of 42 characters.
-            if (Wrap(firstText).Count > 2 || Wrap(secondText).Count > 2)
-            {
-                continue;
-            }
-            double firstStart = first[0].Start, firstEnd = first[^1].End;
-            double secondStart = second[0].Start, secondEnd = second[^1].End;
-            // Halves are measured by their words' timing, so silence before or after does not
-            // count.
-            if (firstEnd - firstStart < MinPieceSeconds || secondEnd - secondStart < MinPieceSeconds)
-            {
-                continue;
-            }
-            // Both halves must be easier to read than the original was.
-            double cost = Math.Round(Math.Max(0.0, Cps(firstText, firstStart, firstEnd) - maxCps)
-                + Math.Max(0.0, Cps(secondText, secondStart, secondEnd) - maxCps), 3);
-            if (cost >= pace - maxCps - 1e-9)
-            {
-                continue;
-            }
-            int gap = Math.Abs(firstText.Length - secondText.Length);
-            // On equal cost, the cut with the more even text lengths wins.
-            if (best is null || cost < best.Value.Cost - 1e-9
-                || (Math.Abs(cost - best.Value.Cost) < 1e-9 && gap < best.Value.Length))
-            {
-                best = (cost, gap, cut);
-            }
-        }
-        if (best is null)
-        {
-            return new List<Piece> { cue };
-        }
-        int cutAt = best.Value.Cut;
-        List<PhononWord> head = cue.Words.Take(cutAt).ToList();
-        List<PhononWord> tail = cue.Words.Skip(cutAt).ToList();
-        // The head ends no later than the tail's first word, so the halves cannot overlap.
-        var left = new Piece
-        {
-            Start = head[0].Start,
-            End = Math.Min(head[^1].End, tail[0].Start),
-            Words = head,
-        };
-        left.Text = string.Join(" ", head.Select(word => word.Text));
-        var right = new Piece
-        {
-            Start = tail[0].Start,
-            End = tail[^1].End,
-            Text = string.Join(" ", tail.Select(word => word.Text)),
-            Words = tail,
-        };
-        // Each half has fewer words than the piece, so the recursion ends.
-        return SplitDense(left, maxCps).Concat(SplitDense(right, maxCps)).ToList();
     }
 
     /// <summary>Fills lines word by word up to the given width; words break on spaces.</summary>

@@ -108,7 +108,7 @@ public sealed class DockerImagePuller
                         Report($"Downloading the GPU image: {progress.Downloaded} of {progress.Layers} parts", indeterminate: false);
                     }
                 },
-                cancellation: cancellation).ConfigureAwait(false);
+                cancellationToken: cancellation).ConfigureAwait(false);
 
             // Checked before Success so a cancelled pull reports cancellation rather than an error
             // with whatever stderr was captured.

@@ -8,20 +8,8 @@ namespace CinemaGuard.Core.Phonon;
 /// of the recommended image follows it; any other image keeps what the person
 /// gave it.
 /// </summary>
-public static class DockerImages
+public static partial class DockerImages
 {
-    /// <summary>An image reference split into its name and tag; without a tag it is <c>latest</c>.</summary>
-    public static (string Image, string Tag) Split(string image)
-    {
-        var value = image.Trim();
-        var slash = value.LastIndexOf('/');
-        var colon = value.LastIndexOf(':');
-        // A colon before the last slash is a registry port, not a tag: "host:5000/app" is the
-        // image "host:5000/app" with tag latest.
-        if (colon <= slash) return (value, "latest");
-        return (value[..colon], value[(colon + 1)..]);
-    }
-
     /// <summary>
     /// The image to run for <paramref name="configured"/>, where
     /// <paramref name="recommended"/> is what this build's native libraries were
@@ -49,12 +37,4 @@ public static class DockerImages
         // Only an older version of the same image is moved to the recommendation.
         return recommended;
     }
-
-    /// <summary>
-    /// Whether <paramref name="tag"/> is an earlier release than
-    /// <paramref name="than"/>, for the versions this adapter's images use: two
-    /// or three numeric parts.
-    /// </summary>
-    public static bool IsOlder(string tag, string than) =>
-        Version.TryParse(tag, out var a) && Version.TryParse(than, out var b) && a < b;
 }

@@ -2,6 +2,7 @@ using CinemaGuard.Core.Ffmpeg;
 using CinemaGuard.Core.Intervals;
 using CinemaGuard.Core.Logging;
 using CinemaGuard.Core.Media;
+using CinemaGuard.Core.Models;
 using CinemaGuard.Core.Phonon;
 using CinemaGuard.Core.Settings;
 using CinemaGuard.Core.Sources;
@@ -1067,7 +1068,7 @@ public sealed partial class CensorPipeline
             return inputs;
         }
 
-        // Censored shows the full track only when no censored file was written; with None neither
+        // Censored shows the full track only when no censored file was written; with Off neither
         // track is shown.
         var showFull = settings.ShowSubtitles switch
         {
@@ -1075,7 +1076,7 @@ public sealed partial class CensorPipeline
             ShownSubtitles.Censored => result.CensoredPath is null,
             _ => false,
         };
-        var showCensored = settings.ShowSubtitles != ShownSubtitles.None && !showFull;
+        var showCensored = settings.ShowSubtitles != ShownSubtitles.Off && !showFull;
         if (result.FullPath is not null)
         {
             inputs.Add(new SubtitleInput(result.FullPath, "Full", item.Language, false, showFull));

@@ -136,7 +136,7 @@ public static class GuidedSpeech
     /// </summary>
     public static (int Heard, int Total) Coverage(HitSet hits, IReadOnlyList<Cue> cues, HitCollectorOptions options)
     {
-        int total = HitCollector.FromSubtitles(cues, SyncFit.Identity, options).Count(hit => !hit.WholeCue);
+        int total = HitCollector.FromSubtitles(cues, SyncFit.Identity, options, Array.Empty<Hit>()).Count(hit => !hit.WholeCue);
         int spoken = hits.Hits.Count(hit => hit.Source == HitSource.Subtitle && !hit.WholeCue);
         // Heard is the number of subtitle hits the audio did not confirm, and never drops below
         // zero if more were confirmed than the subtitles give.

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CinemaGuard.Core.Logging;
+using CinemaGuard.Core.Models;
 using CinemaGuard.Core.Speech;
 
 namespace CinemaGuard.Core.Pipeline;
@@ -21,7 +22,7 @@ namespace CinemaGuard.Core.Pipeline;
 /// Stored in the user's profile, not beside the application. If this file
 /// cannot be read, estimates fall back to the tables.
 /// </summary>
-public sealed class RunHistory
+public sealed partial class RunHistory
 {
 	/// <summary>
 	/// Enums are stored by name, so reordering StepKind keeps old samples valid, but renaming a

@@ -180,3 +180,12 @@ public static class SubtitleSync
             $"{Math.Abs(seconds):0.0} s {(seconds > 0.0 ? "later" : "earlier")}");
     }
 }
+
+/// <summary>What syncing a subtitle file came to (SubtitleSyncResult.Outcome).</summary>
+public enum SubtitleSyncOutcome
+{
+    /// <summary>Both ends were within <see cref="SubtitleSync.InStepSeconds"/>: the file was left as it is.</summary>
+    AlreadyInSync,
+    /// <summary>The cues were laid onto the film's clock and the file saved, its old version kept.</summary>
+    Retimed
+}

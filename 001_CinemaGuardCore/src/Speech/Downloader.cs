@@ -254,7 +254,7 @@ public static class Downloader
         var target = Path.GetFullPath(Path.Combine(root, name));
         // The trailing separator stops a sibling such as "packs2" passing as inside "packs"; an
         // entry resolving to the root itself is refused too.
-        if (!target.StartsWith(root.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase))
+        if (!target.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             throw new DownloadException($"The archive entry {entryPath} points outside its folder.");
         }

@@ -21,7 +21,7 @@ public sealed record EnginePack(
     public long DownloadSize => Sources.Sum(s => s.Size) + ExtraDownload;
 
     /// <summary>The folder the pack is installed in.</summary>
-    public string Folder => Path.Combine(SpeechPaths.Root, RelativeFolder);
+    public string Folder => Path.Combine(SpeechPaths.Root, RelativeFolder.Replace('\\', Path.DirectorySeparatorChar));
 
     /// <summary>The marker file inside the pack's folder.</summary>
     public string MarkerPath => Path.Combine(Folder, "cinemaguard-pack.json");

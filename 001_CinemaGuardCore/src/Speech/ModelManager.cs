@@ -313,8 +313,8 @@ public sealed class ModelManager
             });
 
             var result = await _runner.RunAsync(
-                    launcher.Spec(["transcribe", phonon.Alias, "--download-only"]),
-                    cancellation: job.Token);
+                    launcher.Spec(["transcribe", phonon.Alias, "--download-only"], offline: false),
+                    cancellationToken: job.Token);
             // The watcher is stopped and awaited before the result is inspected, so it can't write
             // to Done after this method has thrown or returned.
             poll.Cancel();

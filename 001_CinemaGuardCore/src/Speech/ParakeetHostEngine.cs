@@ -83,7 +83,7 @@ internal sealed class ParakeetHostEngine : IDisposable
                     var piece = batch[k];
                     var offset = piece.From / (double)SampleRate;
                     // A word is kept only if its midpoint falls inside this window's core, so
-                    // words in the 8 s overlap and the padding are reported once.
+                    // words in the padding are reported once.
                     words.AddRange(WordsOf(streams[k].Result, offset, piece.To / (double)SampleRate)
                         .Where(w => piece.Owns((w.Start + w.End) / 2)));
                     // Progress counts core samples, not padded ones, so overlapping cores can push
@@ -102,21 +102,21 @@ internal sealed class ParakeetHostEngine : IDisposable
     }
 
     /// <summary>
-    /// 24 s windows split at quiet points with 8 s overlap, each read with 1.5 s of padding
+    /// 24 s windows split at quiet points found in their last 8 s, each read with 1.5 s of padding
     /// on either side; each window hands over only the words in its own core.
     /// </summary>
     private static List<Piece> Pieces(float[] samples)
     {
         // 24000 samples is 1.5 s at 16 kHz.
         const int padSamples = 24000;
-        var cores = WaveFile.SplitAtQuietPoints(samples, SampleRate, chunkSeconds: 24, overlapSeconds: 8);
+        var cores = WaveFile.SplitAtQuietPoints(samples, SampleRate, maxSeconds: 24, searchSeconds: 8);
         return cores
             .Select((core, index) => new Piece(
                 From: Math.Max(0, core.Start - padSamples),
-                To: Math.Min(samples.Length, core.Start + core.Length + padSamples),
+                To: Math.Min(samples.Length, core.Start + core.Samples + padSamples),
                 OwnFrom: core.Start / (double)SampleRate,
-                OwnTo: index == cores.Count - 1 ? double.MaxValue : (core.Start + core.Length) / (double)SampleRate,
-                CoreLength: core.Length))
+                OwnTo: index == cores.Count - 1 ? double.MaxValue : (core.Start + core.Samples) / (double)SampleRate,
+                CoreLength: core.Samples))
             .ToList();
     }
 

@@ -16,7 +16,7 @@ internal static class PhononRuntimeInstaller
         // succeeds, so a failed or cancelled install never leaves a half-built pack at the real
         // path.
         var work = pack.Folder + ".partial";
-        ModelManager.TryDeleteDirectory(work, explicitUserChoice: false);
+        ModelManager.TryDeleteDirectory(work, throwOnError: false);
         Directory.CreateDirectory(work);
         var token = job.Token;
         var python = pack.Sources[0];
@@ -95,7 +95,7 @@ internal static class PhononRuntimeInstaller
             await watcher;
         }
         // The old pack is removed only now, after the new one is complete.
-        ModelManager.TryDeleteDirectory(pack.Folder, explicitUserChoice: true);
+        ModelManager.TryDeleteDirectory(pack.Folder, throwOnError: true);
         Directory.Move(work, pack.Folder);
     }
 
@@ -128,7 +128,7 @@ internal static class PhononRuntimeInstaller
                 ["PIP_NO_INPUT"] = "1",
             }
         };
-        var result = await runner.RunAsync(spec, token: token);
+        var result = await runner.RunAsync(spec, cancellationToken: token);
         // Cancellation surfaces as OperationCanceledException rather than a failed-install error.
         if (result.Cancelled) throw new OperationCanceledException(token);
         if (!result.Success)

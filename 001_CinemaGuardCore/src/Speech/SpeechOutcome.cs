@@ -6,5 +6,5 @@ namespace CinemaGuard.Core.Speech;
 public sealed record SpeechOutcome(
     PhononResult Result,
     string EngineName,
-    string Note
+    string? Note = null
 );

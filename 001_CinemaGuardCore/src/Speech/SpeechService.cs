@@ -51,7 +51,7 @@ public sealed class SpeechService
         // Only Phonon can use the GPU, and only when the runtime setting allows something other
         // than local.
         var gpu = model.Family == SpeechFamily.Phonon && settings.PhononRuntime != PhononRuntimeMode.Local;
-        return new SpeechPass(model, variant, gpu);
+        return new SpeechPass(model, variant, gpu, null);
     }
 
     public static RemoteSpec Remote(AppSettings settings) => new(

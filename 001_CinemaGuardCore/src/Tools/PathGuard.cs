@@ -8,7 +8,7 @@ public static class PathGuard
     /// <summary>Adds the extended-length prefix to a fully qualified or UNC path.</summary>
     public static string Extended(string path)
     {
-        if (string.IsNullOrEmpty(path))
+        if (string.IsNullOrEmpty(path) || !OperatingSystem.IsWindows())
         {
             return path;
         }

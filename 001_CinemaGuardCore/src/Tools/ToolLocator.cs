@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using CinemaGuard.Core.Settings;
 using CinemaGuard.Core.Speech;
-using CinemaGuard.Core.Speech.EnginePacks;
+using static CinemaGuard.Core.Speech.EnginePacks;
 
 namespace CinemaGuard.Core.Tools;
 

@@ -71,7 +71,7 @@ public sealed partial class MainViewModel : ObservableObject
         _clockTimer.Tick += (_, _) =>
         {
             ElapsedText = Format(_clock.Elapsed);
-            foreach (var item in Items.Where(item => item.Item.Status == MediaStatus.Working))
+            foreach (var item in Items.Where(item => item.Item.Status == MediaStatus.Running))
             {
                 item.RefreshElapsed();
             }
@@ -159,7 +159,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private InfoBarSeverity _updateResultSeverity = InfoBarSeverity.Success;
     [ObservableProperty][NotifyPropertyChangedFor("HasWhatsNew")] private IReadOnlyList<ChangelogEntry> _whatsNew = [];
 
-    public void AddPaths(IEnumerable<string> paths, bool recursive)
+    public void AddPaths(IEnumerable<string> paths, bool recursive = false)
     {
         foreach (var path in paths)
         {
@@ -638,7 +638,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     private static bool NeedsScan(MediaItemViewModel item) => item.Item.Scan is null
-        && item.Item.Status is MediaStatus.Pending or MediaStatus.Cancelled;
+        && item.Item.Status is MediaStatus.Waiting or MediaStatus.Cancelled;
 
     /// <summary>
     /// Whether pressing Censor would begin with a check-only pass, so the button can
@@ -680,7 +680,7 @@ public sealed partial class MainViewModel : ObservableObject
         // A file being censored right now keeps its scan, even if it no longer matches, so its
         // words are not pulled out mid-run.
         foreach (var item in Items.Where(item => item.Item.Scan is { } scan
-            && scan.SettingsKey != key && item.Item.Status != MediaStatus.Working))
+            && scan.SettingsKey != key && item.Item.Status != MediaStatus.Running))
         {
             item.Item.DropScan();
             item.Item.Message = "The filter or speech model changed after the scan, so the words are found again on the next Censor.";
@@ -692,7 +692,7 @@ public sealed partial class MainViewModel : ObservableObject
     public bool CanReview(MediaItemViewModel target) =>
         // A file working right now is excluded so that clicking it mid-run cannot
         // change its words while it is being censored.
-        target.Item.Scan is not null && target.Item.Status != MediaStatus.Working
+        target.Item.Scan is not null && target.Item.Status != MediaStatus.Running
             && (!IsRunning || _scanRound);
 
     /// <summary>
@@ -705,7 +705,7 @@ public sealed partial class MainViewModel : ObservableObject
         scan.Reviewed = true;
         // Only a pending or scanned file gets the Scanned status and message. A finished or failed
         // file keeps its own status and is just refreshed.
-        if (target.Item.Status is MediaStatus.Pending or MediaStatus.Scanned) ShowScanned(target);
+        if (target.Item.Status is MediaStatus.Waiting or MediaStatus.Scanned) ShowScanned(target);
         else target.Sync();
         UpdateAggregates();
     }
@@ -802,14 +802,14 @@ public sealed partial class MainViewModel : ObservableObject
                 try
                 {
                     var probeResult = await _runner.RunAsync(
-                        new ProcessSpec(ffprobe, FfmpegCommands.Probe(item.InputPath)), token: token);
+                        new ProcessSpec(ffprobe, FfmpegCommands.Probe(item.InputPath)), cancellationToken: token);
                     if (probeResult.Cancelled) throw new OperationCanceledException(token);
                     if (!probeResult.Success) throw new Exception("FFprobe could not read the file.");
 
                     var probe = MediaProbeParser.Parse(probeResult.StdOut, item.InputPath);
                     string? problem = null;
                     var track = StreamSelector.SelectSubtitle(
-                        probe, Settings.PreferredLanguage, ref problem);
+                        probe, Settings.PreferredLanguage, out problem);
                     if (track is null) throw new Exception(problem ?? "No text subtitle track was found.");
 
                     // An existing subtitle is never overwritten: the extraction is
@@ -1152,7 +1152,7 @@ public sealed partial class MainViewModel : ObservableObject
         // any other status counts as 100. For example, a 100 s file at 50% and a pending file with
         // no history give (100 × 50 + 1 × 0) / 101 ≈ 49.5.
         var done = Items.Sum(item => Math.Max(1d, item.Item.ExpectedSeconds)
-            * (item.Item.Status is MediaStatus.Pending or MediaStatus.Working
+            * (item.Item.Status is MediaStatus.Waiting or MediaStatus.Running
                 ? item.Item.Progress : 100d)) / total;
         OverallProgress = done;
         QueueSummaryText = $"{Items.Count} file{(Items.Count == 1 ? string.Empty : "s")} · {finished} finished"
@@ -1164,7 +1164,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Floored, so 99.6 shows as 99% and the bar never reads 100% while a file is still
         // working.
         OverallProgressText = $"{Math.Floor(done):0}% overall";
-        var current = Items.FirstOrDefault(item => item.Item.Status == MediaStatus.Working);
+        var current = Items.FirstOrDefault(item => item.Item.Status == MediaStatus.Running);
         if (current is not null) OverallProgressText += $" · file {Items.IndexOf(current) + 1} of {Items.Count}";
         // Files with no estimate add 0. When the sum is 0 the time-left part is left off rather
         // than shown as zero.

@@ -73,11 +73,11 @@ public sealed partial class MediaItemViewModel : ObservableObject
 
         var (glyph, brush) = Item.Status switch
         {
-            MediaStatus.Review when Item.Scan?.Reviewed == true => ("\uE73E", RunningBrush),
-            MediaStatus.Review => ("\uE7B3", WarningBrush),
+            MediaStatus.Scanned when Item.Scan?.Reviewed == true => ("\uE73E", RunningBrush),
+            MediaStatus.Scanned => ("\uE7B3", WarningBrush),
             MediaStatus.Running => ("\uE895", RunningBrush),
-            MediaStatus.Done => ("\uE73E", SuccessBrush),
-            MediaStatus.NoChange => ("\uE7BA", WarningBrush),
+            MediaStatus.Succeeded => ("\uE73E", SuccessBrush),
+            MediaStatus.Skipped => ("\uE7BA", WarningBrush),
             MediaStatus.Failed => ("\uE711", ErrorBrush),
             MediaStatus.Cancelled => ("\uE711", NeutralBrush),
             _ => ("\uE823", NeutralBrush),

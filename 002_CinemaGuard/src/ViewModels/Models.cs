@@ -12,9 +12,9 @@ namespace Cinema_Guard.ViewModels;
 /// <summary>The in-app settings page. Edits a working copy of the persisted settings.</summary>
 public sealed class SettingsViewModel : ObservableObject {
     private readonly SettingsService Settings; private readonly SpeechService Speech;
-    public SettingsViewModel(SettingsService service, SpeechService speech) { Settings = service; Speech = speech; }
-    public AppSettings S => Settings.Current;
-    public string SpeechSummary => Speech.Describe(S, standalone: false);
+    public SettingsViewModel(SettingsService service, SpeechService speech) { Settings = service; Speech = speech; S = service.Current.Clone(); }
+    public AppSettings S { get; }
+    public string SpeechSummary => Speech.Describe(S, shortForm: false);
     public IReadOnlyList<string> Languages => LanguageNames.CommonLanguages;
     public string RecommendedDockerImage => "ghcr.io/velvavex/phonon-cuda:1.0.11";
     public string Version => "v" + CoreInfo.Version;
@@ -82,7 +82,7 @@ public sealed class SettingsViewModel : ObservableObject {
     }
 
     /// <summary>Validates and persists the working copy.</summary>
-    public (bool Ok, string Message) Save() { var errors = S.Validate(); if (errors.Count > 0) return (false, string.Join(" ", errors)); Settings.SaveAs(S); OnPropertyChanged(nameof(FilterSummary)); return (true, "Settings saved."); }
+    public (bool Ok, string Message) Save() { var errors = S.Validate(); if (errors.Count > 0) return (false, string.Join(" ", errors)); Settings.SaveAs(S.Clone()); OnPropertyChanged(nameof(FilterSummary)); return (true, "Settings saved."); }
     /// <summary>
     /// Saves a fresh default set directly rather than editing S, so unsaved edits in the working
     /// copy are discarded. Hardware, last run version and the first-run flags are carried over so a

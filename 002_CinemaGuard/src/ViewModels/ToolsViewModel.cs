@@ -52,7 +52,7 @@ public sealed partial class ToolsViewModel : ObservableObject
         // One row is made for each checked tool. DockerRow's First throws if none of them has the
         // key "docker".
         Tools = new ObservableCollection<ToolRow>(ToolLocator.CheckedTools
-            .Select(tool => new ToolRow(tool.Key, tool.Name)));
+            .Select(tool => new ToolRow(tool.Key, tool.DisplayName)));
     }
 
     /// <summary>Phonon's GPU image stops being asked for the moment CPU processing is chosen</summary>
@@ -203,7 +203,7 @@ public sealed partial class ToolsViewModel : ObservableObject
         row.ActionText = string.Empty;
         try
         {
-            return await _phonon.EnsureEngineAsync(docker);
+            return await _phonon.EnsureEngineAsync(docker, null, CancellationToken.None);
         }
         finally
         {
@@ -373,7 +373,7 @@ public sealed partial class ToolsViewModel : ObservableObject
                     SetupStatus = value.Status + (value.Total > 0 ? $" ({value.Percent:0}%)" : string.Empty);
                     SetupProgress = value.Percent;
                     SetupIndeterminate = value.Total <= 0;
-                }));
+                }), CancellationToken.None);
                 SetupStatus = "FFmpeg is ready. Next: the speech model.";
                 // This refresh updates FfmpegMissing and the other flags before the models are
                 // planned.

@@ -279,10 +279,10 @@ public static class Dialogs
     /// <summary>How a finding was made, in words.</summary>
     internal static string SourceName(HitSource source) => source switch
     {
-        HitSource.SlowEnglish => "English model",
+        HitSource.English => "English model",
         HitSource.Multilingual => "multilingual model",
-        HitSource.SubtitleText => "subtitles",
-        HitSource.WholeSubtitleLine => "one-word subtitles",
+        HitSource.Subtitle => "subtitles",
+        HitSource.LegacyOneWord => "one-word subtitles",
         _ => "masked in the source"
     };
 

@@ -104,7 +104,7 @@ public sealed partial class ModelsPage : Page
 		{
 			return;
 		}
-		string title = row.Kind == ModelRowKind.Recommended ? "Download the recommended model?" : "Download " + row.Name + "?";
+		string title = row.Kind == ModelRowKind.Pair ? "Download the recommended model?" : "Download " + row.Name + "?";
 		if (await Dialogs.ConfirmAsync(XamlRoot, title, decision.DownloadText, "Download", "Cancel"))
 		{
 			ViewModel.DownloadAndSelect(row, true);
@@ -181,7 +181,7 @@ public sealed partial class ModelsPage : Page
 		{
 			return;
 		}
-		string what = engine.Kind == PackKind.Phonon ? "Phonon engine" : engine.Name;
+		string what = engine.Kind == PackKind.PhononRuntime ? "Phonon engine" : engine.Name;
 		if (await Dialogs.ConfirmDeleteAsync(XamlRoot, "the " + what + " too", ViewModel.EngineSize(new EngineRowViewModel(engine)), "No other downloaded model uses the " + what + ". It is downloaded again if you pick such a model later."))
 		{
 			try

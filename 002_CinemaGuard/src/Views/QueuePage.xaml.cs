@@ -392,7 +392,7 @@ public sealed partial class QueuePage : Page
         {
             return;
         }
-        MediaItemViewModel? censoring = ViewModel.Items.FirstOrDefault(item => item.Item.Status == MediaStatus.Processing);
+        MediaItemViewModel? censoring = ViewModel.Items.FirstOrDefault(item => item.Item.Status == MediaStatus.Running);
         string message = censoring is null
             ? "Remove every file from the queue?"
             : "Remove every file from the queue? “" + censoring.FileName + "” is being censored now; it will be cancelled and its unfinished output deleted.";
@@ -415,7 +415,7 @@ public sealed partial class QueuePage : Page
             return;
         }
         // Removing a file being censored cancels it and deletes its unfinished output, so it asks first, as Clear does.
-        MediaItemViewModel? censoring = targets.FirstOrDefault(item => item.Item.Status == MediaStatus.Processing);
+        MediaItemViewModel? censoring = targets.FirstOrDefault(item => item.Item.Status == MediaStatus.Running);
         if (censoring is not null)
         {
             // For example, removing four rows with one censoring reads "The other 3 files will be

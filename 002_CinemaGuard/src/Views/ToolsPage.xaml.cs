@@ -46,7 +46,7 @@ public sealed partial class ToolsPage : Page
         // A null result means there is nothing to report, so no InfoBar is shown.
         var result = await ViewModel.RunDockerActionAsync();
         if (result is { } r)
-            Show(r.ok ? InfoBarSeverity.Success : InfoBarSeverity.Warning, "GPU image", r.message);
+            Show(r.Succeeded ? InfoBarSeverity.Success : InfoBarSeverity.Warning, "GPU image", r.Message);
     }
 
     private async void Setup_Click(object sender, RoutedEventArgs e)

@@ -1,0 +1,135 @@
+using System.Runtime.CompilerServices;
+using CinemaGuard.Core.Logging;
+using CinemaGuard.Core.Phonon;
+using CinemaGuard.Core.Settings;
+using CinemaGuard.Core.Sources;
+using CinemaGuard.Core.Speech;
+using CinemaGuard.Core.Tools;
+using Xunit;
+
+namespace CinemaGuard.Core.Tests;
+
+/// <summary>Phonon through the docker and fermion stand-ins, and subtitle download through the subloader-cli stand-in.</summary>
+public sealed class PhononTests
+{
+    private const string Image = "ghcr.io/velvavex/phonon-cuda:1.0.11";
+    private readonly ProcessRunner _runner = new();
+    private readonly string _temp = TestMedia.TempFolder();
+
+    public PhononTests()
+    {
+        Log.Init(Path.Combine(_temp, "logs"));
+        // The docker stand-in keeps its pulled images and running containers here.
+        Environment.SetEnvironmentVariable("DOCKER_STUB_STATE", Path.Combine(_temp, "docker"));
+    }
+
+    private static string Stub(string name, [CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", name));
+
+    private static AppSettings Settings(PhononRuntimeMode runtime, string image = Image)
+    {
+        var settings = AppSettings.CreateDefault();
+        settings.DockerPath = Stub("docker/docker");
+        settings.DockerImage = image;
+        settings.LocalFermionPath = Stub("fermion/fermion");
+        settings.PhononRuntime = runtime;
+        settings.PhononHotwords = "Frodo, Gandalf";
+        settings.StartDockerDesktop = false;
+        return settings;
+    }
+
+    [Fact]
+    public async Task PullReportsProgressAndRemovesTheOlderImage()
+    {
+        var locator = new ToolLocator(_runner);
+        var phonon = new PhononService(_runner, locator);
+        var puller = new DockerImagePuller(_runner, locator, phonon);
+        Assert.True((await puller.PullAsync(Settings(PhononRuntimeMode.Docker, "ghcr.io/velvavex/phonon-cuda:1.0.9"))).Ok);
+        var seen = new List<double>();
+        puller.Changed += () => { if (!puller.IsIndeterminate) seen.Add(puller.Percent); };
+
+        var (ok, summary) = await puller.PullAsync(Settings(PhononRuntimeMode.Docker));
+
+        Assert.True(ok, summary);
+        Assert.Contains(seen, percent => percent is > 0 and < 100);
+        Assert.Equal(100, seen[^1]);
+        Assert.True(await phonon.ImageExistsAsync(Stub("docker/docker"), Image, default));
+        Assert.False(await phonon.ImageExistsAsync(Stub("docker/docker"), "ghcr.io/velvavex/phonon-cuda:1.0.9", default));
+    }
+
+    [Theory]
+    [InlineData(PhononRuntimeMode.Docker, true, "GPU (Docker)", false)]
+    [InlineData(PhononRuntimeMode.Docker, false, "CPU", true)]
+    [InlineData(PhononRuntimeMode.Local, true, "CPU", false)]
+    public async Task TranscribesTheWavWhereTheRuntimeSays(PhononRuntimeMode runtime, bool pulled, string runnerName, bool fallback)
+    {
+        var settings = Settings(runtime);
+        if (pulled) Assert.True((await _runner.RunAsync(new ProcessSpec(settings.DockerPath, ["pull", Image]))).Success);
+        var wav = Path.Combine(_temp, "speech.wav");
+        TestMedia.Run("-f", "lavfi", "-i", "sine=frequency=440:duration=2.5", "-ac", "1", "-ar", "16000", wav);
+        var phonon = new PhononService(_runner, new ToolLocator(_runner));
+
+        var outcome = await phonon.TranscribeAsync(wav, PhononModels.English, settings,
+            new PhononLauncher(settings.LocalFermionPath, []), null, default);
+
+        Assert.Equal((runnerName, fallback), (outcome.RunnerName, outcome.FallbackUsed));
+        Assert.Equal(2.5, outcome.Result.DurationSeconds, 3);
+        Assert.True(outcome.Result.IsEmpty);
+    }
+
+    [Fact]
+    public async Task SubloaderReturnsTheCopiedSubtitleThenTheQuotaMessage()
+    {
+        var site = Directory.CreateDirectory(Path.Combine(_temp, "site")).FullName;
+        File.WriteAllText(Path.Combine(site, "My Film.en.srt"), "1\n00:00:01,000 --> 00:00:02,500\nHello there.\n");
+        File.WriteAllText(Path.Combine(site, "quota"), "1");
+        Environment.SetEnvironmentVariable("SUBLOADER_SITE", site);
+        var video = Path.Combine(_temp, "My Film.mkv");
+        File.WriteAllText(video, "");
+        var subloader = new SubloaderService(_runner);
+
+        var first = await subloader.DownloadAsync(Stub("subloader/subloader-cli"), video, "en", default);
+        var second = await subloader.DownloadAsync(Stub("subloader/subloader-cli"), video, "en", default);
+
+        Assert.True(first.Success, first.Message);
+        Assert.Equal(Path.Combine(_temp, "My Film.en.srt"), first.SubtitlePath);
+        Assert.Equal(File.ReadAllText(Path.Combine(site, "My Film.en.srt")), File.ReadAllText(first.SubtitlePath!));
+        Assert.True(second.QuotaReached);
+        Assert.StartsWith("OpenSubtitles' daily download limit (1 subtitles) is reached. It resets in ", second.Message);
+    }
+
+    [Theory]
+    // The last line that parses wins, past progress lines that start with a brace; numbers may be strings.
+    [InlineData("{loading}\n{\"text\":\"early\",\"duration_s\":1}\r\n{\"text\":\"hi\",\"words\":[{\"start\":\"1.5\",\"end\":\"1.75\",\"text\":\"hi\"}],\"duration_s\":\"12.25\"}\r\ndone\n", 12.25, 1)]
+    [InlineData("{\"segments\":[{\"start\":0,\"end\":2,\"text\":\"a\"}],\"duration_seconds\":\"7.5\"}", 7.5, 0)]
+    [InlineData("{\"duration_s\":3,\"duration_seconds\":9}", 3.0, 0)]
+    [InlineData("{\"duration_s\":0,\"duration_seconds\":9}", 9.0, 0)]
+    [InlineData("Traceback: model not found\n{not json", null, 0)]
+    public void ParsesPhononsPrintedJson(string output, double? duration, int words)
+    {
+        var result = PhononResult.TryParse(output);
+
+        Assert.Equal(duration, result?.DurationSeconds);
+        Assert.Equal(words, result?.Words.Count ?? 0);
+        if (words > 0) Assert.Equal((1.5, 1.75, "hi"), (result!.Words[0].Start, result.Words[0].End, result.Words[0].Text));
+    }
+
+    [Theory]
+    [InlineData("1.0.9", "1.0.11", true)]
+    [InlineData("1.0.11", "1.0.11", false)]
+    [InlineData("1.1", "1.0.11", false)]
+    [InlineData("latest", "1.0.11", false)]
+    [InlineData("v1.0", "1.0.11", false)]
+    [InlineData("1", "2", false)]
+    public void OnlyAnOlderVersionTagIsOlder(string tag, string than, bool older) =>
+        Assert.Equal(older, DockerImages.IsOlder(tag, than));
+
+    [Theory]
+    [InlineData("You have downloaded your allowed 20 subtitles for 24h. Your quota will be renewed in 5 hours and 3 minutes.",
+        "OpenSubtitles' daily download limit (20 subtitles) is reached. It resets in 5 hours and 3 minutes. Until then, use the video's own subtitles or Generate subtitles instead.")]
+    [InlineData("Error: 429 Too Many Requests",
+        "OpenSubtitles' daily download limit is reached. It resets within a day. Until then, use the video's own subtitles or Generate subtitles instead.")]
+    [InlineData("No subtitles found for My Film.mkv.", null)]
+    public void WordsTheQuotaMessage(string output, string? message) =>
+        Assert.Equal(message, SubloaderService.QuotaMessage(output));
+}

@@ -1,0 +1,36 @@
+using System.Diagnostics;
+
+namespace CinemaGuard.Core.Tests;
+
+/// <summary>Test media made with ffmpeg (FFmpeg 7.1 first on PATH, as .ci/run sets it) in a temporary folder.</summary>
+public static class TestMedia
+{
+    public static string Ffmpeg => OnPath("ffmpeg");
+    public static string Ffprobe => OnPath("ffprobe");
+
+    /// <summary>A program's full path from PATH: ToolLocator does not search PATH on Linux.</summary>
+    public static string OnPath(string name) =>
+        (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+            .Select(folder => Path.Combine(folder, name)).FirstOrDefault(File.Exists)
+        ?? throw new InvalidOperationException($"{name} is not on PATH");
+
+    /// <summary>A new empty folder under the system's temporary folder.</summary>
+    public static string TempFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "cg-tests", Guid.NewGuid().ToString("N")[..12]);
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    /// <summary>Runs ffmpeg with the given arguments (after -y -loglevel error) and fails the test when it fails.</summary>
+    public static void Run(params string[] arguments)
+    {
+        var start = new ProcessStartInfo(Ffmpeg) { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var argument in new[] { "-y", "-hide_banner", "-loglevel", "error" }.Concat(arguments)) start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEndAsync();
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0) throw new InvalidOperationException("ffmpeg failed: " + error.Result);
+    }
+}
