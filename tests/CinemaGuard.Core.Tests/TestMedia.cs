@@ -1,10 +1,15 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace CinemaGuard.Core.Tests;
 
 /// <summary>Test media made with ffmpeg (FFmpeg 7.1 first on PATH, as .ci/run sets it) in a temporary folder.</summary>
 public static class TestMedia
 {
+    /// <summary>Settings, logs, work folders and caches (all under LocalApplicationData) go to a temporary folder.</summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryAppData() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempFolder());
+
     public static string Ffmpeg => OnPath("ffmpeg");
     public static string Ffprobe => OnPath("ffprobe");
 
@@ -22,8 +27,8 @@ public static class TestMedia
         return folder;
     }
 
-    /// <summary>Runs ffmpeg with the given arguments (after -y -loglevel error) and fails the test when it fails.</summary>
-    public static void Run(params string[] arguments)
+    /// <summary>Runs ffmpeg with the given arguments (after -y -loglevel error), fails the test when it fails, and returns its log.</summary>
+    public static string Run(params string[] arguments)
     {
         var start = new ProcessStartInfo(Ffmpeg) { RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var argument in new[] { "-y", "-hide_banner", "-loglevel", "error" }.Concat(arguments)) start.ArgumentList.Add(argument);
@@ -32,5 +37,6 @@ public static class TestMedia
         process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         if (process.ExitCode != 0) throw new InvalidOperationException("ffmpeg failed: " + error.Result);
+        return error.Result;
     }
 }
