@@ -13,6 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 // The speech engine host: SpeechService starts this program again with --engine-host.
 if (args.Length > 0 && args[0] == "--engine-host") return EngineHostServer.Run();
 
+Log.Init();
 var arguments = LaunchArguments.Parse(args);
 var services = new ServiceCollection()
     .AddSingleton<IProcessRunner, ProcessRunner>()

@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CinemaGuard.Core.Phonon;
@@ -66,19 +69,42 @@ public class PipelineTests
         return item;
     }
 
-    /// <summary>Runs examples/HeadlessRun with its settings file in a folder of its own.</summary>
-    private (int ExitCode, string Output) Example(params string[] arguments)
+    private string Data => Path.Combine(_folder, "data");
+
+    /// <summary>Starts a program (a .dll through dotnet) with the example's data folder.</summary>
+    private Process Launch(string program, IEnumerable<string> arguments)
     {
-        var data = Path.Combine(_folder, "data");
-        Directory.CreateDirectory(Path.Combine(data, "CinemaGuard"));
-        File.WriteAllText(Path.Combine(data, "CinemaGuard", "settings.json"), JsonSerializer.Serialize(Settings(s => s.GenerateSubtitlesForNewFiles = false)));
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, Environment = { ["XDG_DATA_HOME"] = data } };
-        foreach (var argument in arguments.Prepend(Path.Combine(AppContext.BaseDirectory, "HeadlessRun.dll"))) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start)!;
+        var start = new ProcessStartInfo(program.EndsWith(".dll") ? "dotnet" : program)
+        {
+            RedirectStandardOutput = true,
+            Environment = { ["XDG_DATA_HOME"] = Data, ["DOCKER_STUB_STATE"] = Path.Combine(_folder, "docker") },
+        };
+        foreach (var argument in program.EndsWith(".dll") ? arguments.Prepend(program) : arguments) start.ArgumentList.Add(argument);
+        return Process.Start(start)!;
+    }
+
+    private (int ExitCode, string Output) Start(string program, IEnumerable<string> arguments)
+    {
+        using var process = Launch(program, arguments);
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);
     }
+
+    /// <summary>Runs examples/HeadlessRun with its settings file in a folder of its own.</summary>
+    private (int ExitCode, string Output) Example(string[] arguments, Action<AppSettings>? change = null)
+    {
+        Directory.CreateDirectory(Path.Combine(Data, "CinemaGuard"));
+        File.WriteAllText(Path.Combine(Data, "CinemaGuard", "settings.json"), JsonSerializer.Serialize(Settings(s =>
+        {
+            s.GenerateSubtitlesForNewFiles = false;
+            change?.Invoke(s);
+        })));
+        return Start(Path.Combine(AppContext.BaseDirectory, "HeadlessRun.dll"), arguments);
+    }
+
+    private static string Stub(string name, [CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", name));
 
     [Fact]
     public void ExampleMutesTheFilteredWordsAndMasksTheSubtitles()
@@ -86,7 +112,7 @@ public class PipelineTests
         var film = Film();
         var report = Path.Combine(_folder, "report.json");
 
-        var (exitCode, output) = Example(film, "--report", report, "--progress");
+        var (exitCode, output) = Example([film, "--report", report, "--progress"]);
 
         Assert.Equal(HeadlessExitCodes.Success, exitCode);
         var file = JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("files")[0];
@@ -111,7 +137,74 @@ public class PipelineTests
     [Fact]
     public void ExampleWithNoFilesExitsWithNoFiles()
     {
-        Assert.Equal(HeadlessExitCodes.NoFiles, Example(_folder).ExitCode);
+        Assert.Equal(HeadlessExitCodes.NoFiles, Example([_folder]).ExitCode);
+    }
+
+    [Theory]
+    [InlineData("parakeet-tdt-0.6b-v3", "Parakeet TDT 0.6B v3 pass done")]
+    [InlineData("remote", "your server pass done with server")]
+    [InlineData("Docker", "pass done with GPU (Docker)")]
+    [InlineData("Local", "pass done with CPU")]
+    public void ExampleGeneratesWithEachEngineAndFinishesFromTheSubtitles(string engine, string logged)
+    {
+        var film = Film();
+        var port = 0;
+        Process? server = null;
+        switch (engine)
+        {
+            case "parakeet-tdt-0.6b-v3":
+                // Files of the catalogue's sizes count as downloaded; the sherpa-onnx stand-in reads none of them.
+                var model = SpeechCatalog.Find(engine);
+                foreach (var file in model.Variants[0].Files)
+                {
+                    var path = Path.Combine(Data, "CinemaGuard", "models", "parakeet", engine, model.Variants[0].Id, file.RelativePath);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                    using var stream = File.Create(path);
+                    stream.SetLength(file.Size);
+                }
+                break;
+            case "remote":
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                server = Launch(Path.Combine(AppContext.BaseDirectory, "RemoteServer.dll"), [port.ToString()]);
+                server.StandardOutput.ReadLine();   // "Listening on ..."
+                break;
+            case "Docker":
+                Assert.Equal(0, Start(Stub("docker/docker"), ["pull", AppSettings.CreateDefault().DockerImage]).ExitCode);
+                break;
+            case "Local":
+                foreach (var phonon in new[] { SpeechCatalog.PhononEnglish.Phonon!, SpeechCatalog.PhononMultilingual.Phonon! })
+                {
+                    var folder = Path.Combine(Data, "CinemaGuard", "models", "phonon", "speech", phonon.CacheFolder, phonon.ModelFolder);
+                    Directory.CreateDirectory(folder);
+                    File.WriteAllText(Path.Combine(folder, "model.bin"), "");
+                    File.WriteAllText(Path.Combine(folder, "config.json"), "{}");
+                }
+                break;
+        }
+        try
+        {
+            var (exitCode, _) = Example([film], settings =>
+            {
+                settings.GenerateSubtitlesForNewFiles = true;
+                settings.SpeechModel = engine is "Docker" or "Local" ? SpeechCatalog.PairId : engine;
+                settings.RemoteUrl = $"http://127.0.0.1:{port}";
+                settings.PhononRuntime = engine == "Local" ? PhononRuntimeMode.Local : PhononRuntimeMode.Docker;
+                settings.DockerPath = Stub("docker/docker");
+                settings.StartDockerDesktop = false;
+                settings.LocalFermionPath = Stub("fermion/fermion");
+            });
+
+            Assert.Equal(HeadlessExitCodes.Success, exitCode);
+            Assert.Contains(logged, File.ReadAllText(Directory.GetFiles(Path.Combine(Data, "CinemaGuard", "logs"), "cg-*.log")[0]));
+            Assert.Equal(2, Silences(Path.Combine(_folder, "film-censored.mp4")).Count);
+        }
+        finally
+        {
+            server?.Kill();
+        }
     }
 
     [Fact]
