@@ -1,3 +1,5 @@
+using CinemaGuard.Core.Speech;
+
 namespace CinemaGuard.Core.Media;
 
 /// <summary>
@@ -19,43 +21,11 @@ public sealed class MonoWavReader : IDisposable
         _stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         try
         {
-            // The same chunk walk as WaveFile.ReadMono16k: RIFF/WAVE, a "fmt " chunk, then "data".
-            using var reader = new BinaryReader(_stream, System.Text.Encoding.ASCII, leaveOpen: true);
-            if (_stream.Length < 12 || new string(reader.ReadChars(4)) != "RIFF") throw new InvalidDataException("Not a wav file.");
-            reader.ReadInt32();
-            if (new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("Not a wav file.");
-            int bits = 16;
-            _channels = 1;
-            SampleRate = 16000;
-            while (_stream.Position + 8 <= _stream.Length)
-            {
-                var chunk = new string(reader.ReadChars(4));
-                var size = reader.ReadUInt32();
-                if (chunk == "fmt ")
-                {
-                    var format = reader.ReadInt16();
-                    _channels = reader.ReadInt16();
-                    SampleRate = reader.ReadInt32();
-                    reader.ReadInt32();
-                    reader.ReadInt16();
-                    bits = reader.ReadInt16();
-                    if (size > 16) _stream.Seek(size - 16, SeekOrigin.Current);
-                    if (format != 1 && format != -2) throw new InvalidDataException("Only PCM wav files are supported.");
-                }
-                else if (chunk == "data")
-                {
-                    if (bits != 16 || _channels < 1) throw new InvalidDataException("Only 16-bit wav files are supported.");
-                    var remaining = _stream.Length - _stream.Position;
-                    _dataStart = _stream.Position;
-                    _frames = (size == 0xFFFFFFFF || size > remaining ? remaining : size) / 2 / _channels;
-                    return;
-                }
-                else
-                {
-                    _stream.Seek(size + (size & 1), SeekOrigin.Current);
-                }
-            }
-            throw new InvalidDataException("The wav file has no audio data.");
+            using var reader = new BinaryReader(_stream, System.Text.Encoding.UTF8, leaveOpen: true);
+            (_channels, SampleRate, var size) = WaveFile.ReadHeader(reader);
+            if (_channels < 1) throw new InvalidDataException("Only 16-bit wav files are supported.");
+            _dataStart = _stream.Position;
+            _frames = size / 2 / _channels;
         }
         catch
         {

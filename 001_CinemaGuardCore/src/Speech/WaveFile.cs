@@ -49,12 +49,35 @@ public static class WaveFile
         using var stream = File.OpenRead(path);
         using var reader = new BinaryReader(stream);
 
+        (var channels, sampleRate, var size) = ReadHeader(reader);
+        // e.g. 64000 stereo bytes give 16000 samples.
+        var count = (int)(size / 2 / channels);
+        var samples = new float[count];
+        var raw = reader.ReadBytes(count * 2 * channels);
+        for (var i = 0; i < count; i++)
+        {
+            var mix = 0f;
+            for (var c = 0; c < channels; c++)
+                mix += BitConverter.ToInt16(raw, (i * channels + c) * 2) / 32768f;
+            // Channels are averaged, each scaled from 16-bit to -1..1.
+            samples[i] = mix / channels;
+        }
+        return samples;
+    }
+
+    /// <summary>
+    /// Walks a 16-bit PCM wav's chunks up to its audio data and leaves the stream there: the
+    /// channels, the sample rate and the length of the data in bytes.
+    /// </summary>
+    internal static (int Channels, int SampleRate, long Size) ReadHeader(BinaryReader reader)
+    {
+        var stream = reader.BaseStream;
         if (new string(reader.ReadChars(4)) != "RIFF") throw new InvalidDataException("Not a wav file.");
         reader.ReadInt32();
         if (new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("Not a wav file.");
 
         int channels = 1, bits = 16;
-        sampleRate = 16000;
+        var sampleRate = 16000;
 
         // Chunks are read until "data" is found; one "fmt " chunk must precede it or the 16 kHz,
         // mono, 16-bit defaults apply.
@@ -79,20 +102,8 @@ public static class WaveFile
             {
                 if (bits != 16) throw new InvalidDataException("Only 16-bit wav files are supported.");
                 var remaining = stream.Length - stream.Position;
-                // An all-ones size or one beyond the file end is treated as "to end of file"; e.g.
-                // 64000 stereo bytes give 16000 samples.
-                var count = (int)((size == 0xFFFFFFFF || size > remaining ? remaining : size) / 2 / channels);
-                var samples = new float[count];
-                var raw = reader.ReadBytes(count * 2 * channels);
-                for (var i = 0; i < count; i++)
-                {
-                    var mix = 0f;
-                    for (var c = 0; c < channels; c++)
-                        mix += BitConverter.ToInt16(raw, (i * channels + c) * 2) / 32768f;
-                    // Channels are averaged, each scaled from 16-bit to -1..1.
-                    samples[i] = mix / channels;
-                }
-                return samples;
+                // An all-ones size or one beyond the file end is treated as "to end of file".
+                return (channels, sampleRate, size == 0xFFFFFFFF || size > remaining ? remaining : size);
             }
             else
             {
