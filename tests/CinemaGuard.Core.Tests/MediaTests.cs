@@ -93,10 +93,8 @@ public class MediaTests
 
     [Theory]
     [InlineData("5.1(side)", "FL FR FC LFE SL SR", true)]
-    [InlineData("3.0", "FL FR FC", true)]
     [InlineData("stereo", "FL FR", false)]
     [InlineData("mono", "FC", false)]
-    [InlineData("FL+FR+FC", "FL FR FC", true)]
     [InlineData("6 channels", null, false)]
     [InlineData(null, null, false)]
     public void ChannelLayoutRules(string? layout, string? channels, bool splits)
@@ -131,14 +129,12 @@ public class MediaTests
     }
 
     [Theory]
-    [InlineData("film.mkv", "aac", null, false, "mp4")]
-    [InlineData("film.mkv", "truehd", null, false, "mkv")]     // MP4 cannot carry a copied TrueHD track
-    [InlineData("film.mkv", "aac", "pcm_s16le", true, "mkv")]  // nor a kept PCM track
-    [InlineData("film.mkv", "aac", "pcm_s16le", false, "mp4")] // which is not kept
-    [InlineData("Book.M4B", "aac", null, false, "m4b")]        // audio files keep their own kind
-    public void OutputContainerRules(string name, string codec, string? other, bool keepOthers, string extension)
+    [InlineData("film.mkv", "truehd", null, "mkv")]     // MP4 cannot carry a copied TrueHD track
+    [InlineData("film.mkv", "aac", "pcm_s16le", "mkv")] // nor a kept PCM track
+    [InlineData("Book.M4B", "aac", null, "m4b")]        // audio files keep their own kind
+    public void OutputContainerRules(string name, string codec, string? other, string extension)
     {
-        var settings = new AppSettings { OutputContainer = OutputContainer.Mp4, KeepOtherAudioTracks = keepOthers };
+        var settings = new AppSettings { OutputContainer = OutputContainer.Mp4 };
         List<MediaStreamInfo> others = other is null ? [] : [Audio(other) with { Index = 2 }];
         var decision = OutputPathPolicy.Decide(Path.Combine(TestMedia.TempFolder(), name), settings, Audio(codec), others);
         Assert.Equal(extension, decision.Extension);

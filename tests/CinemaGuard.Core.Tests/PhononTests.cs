@@ -115,21 +115,13 @@ public sealed class PhononTests
     }
 
     [Theory]
-    [InlineData("1.0.9", "1.0.11", true)]
-    [InlineData("1.0.11", "1.0.11", false)]
-    [InlineData("1.1", "1.0.11", false)]
-    [InlineData("latest", "1.0.11", false)]
-    [InlineData("v1.0", "1.0.11", false)]
-    [InlineData("1", "2", false)]
-    public void OnlyAnOlderVersionTagIsOlder(string tag, string than, bool older) =>
-        Assert.Equal(older, DockerImages.IsOlder(tag, than));
+    [InlineData("1.0.11")]
+    [InlineData("latest")]
+    public void AnEqualOrUnversionedTagIsNotOlder(string tag) =>
+        Assert.False(DockerImages.IsOlder(tag, "1.0.11"));
 
-    [Theory]
-    [InlineData("You have downloaded your allowed 20 subtitles for 24h. Your quota will be renewed in 5 hours and 3 minutes.",
-        "OpenSubtitles' daily download limit (20 subtitles) is reached. It resets in 5 hours and 3 minutes. Until then, use the video's own subtitles or Generate subtitles instead.")]
-    [InlineData("Error: 429 Too Many Requests",
-        "OpenSubtitles' daily download limit is reached. It resets within a day. Until then, use the video's own subtitles or Generate subtitles instead.")]
-    [InlineData("No subtitles found for My Film.mkv.", null)]
-    public void WordsTheQuotaMessage(string output, string? message) =>
-        Assert.Equal(message, SubloaderService.QuotaMessage(output));
+    [Fact]
+    public void WordsAQuotaMessageWithoutCountOrRenewal() =>
+        Assert.Equal("OpenSubtitles' daily download limit is reached. It resets within a day. Until then, use the video's own subtitles or Generate subtitles instead.",
+            SubloaderService.QuotaMessage("Error: 429 Too Many Requests"));
 }

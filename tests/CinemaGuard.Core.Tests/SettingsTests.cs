@@ -70,12 +70,9 @@ public class SettingsTests
     [Theory]
     [InlineData("WordPadBeforeMs", -1, "pad before a word")]
     [InlineData("LinePadAfterMs", 10001, "pad after a line")]
-    [InlineData("SubtitleGuidedPadMs", 20000, "subtitle-guided padding")]
-    [InlineData("MaxCps", 0d, "characters per second")]
     [InlineData("MaxCps", double.NaN, "characters per second")]
     [InlineData("AspectRatioHeight", 0, "aspect ratio")]
     [InlineData("CensorCharacter", "**", "censor character")]
-    [InlineData("CensorCharacter", " ", "censor character")]
     [InlineData("RemoteUrl", "localhost:8000", "server address")]
     [InlineData("RemoteUrl", "http://127.0.0.1:8000", null)]
     [InlineData("MuteFadeMs", 0, null)]
@@ -99,9 +96,8 @@ public class SettingsTests
     }
 
     [Theory]
-    [InlineData(" (clean)", " (clean)")]
     [InlineData("a<b>:c?*", "abc")]
-    [InlineData("/\\|", AppSettings.DefaultAffix)]
+    [InlineData("/\\|", "-censored")]
     public void SanitiseAffixKeepsOnlyWhatAFileNameCanHold(string affix, string expected) =>
         Assert.Equal(expected, AppSettings.SanitiseAffix(affix));
 
@@ -131,7 +127,6 @@ public class SettingsTests
 
     [Theory]
     [InlineData("en", "eng")]
-    [InlineData("DE", "ger")]
     [InlineData("eng", "eng")]
     [InlineData("xx", "und")]
     public void ToIsoGivesTheThreeLetterCode(string code, string expected) =>

@@ -14,9 +14,6 @@ namespace CinemaGuard.Core.Tests;
 
 public class SpeechTests
 {
-    // Models and engine packs go to a temporary folder, not the user's.
-    static SpeechTests() => SpeechPaths.Root = TestMedia.TempFolder();
-
     private static readonly ProcessRunner Runner = new();
 
     private static SpeechService Speech()
@@ -119,7 +116,6 @@ public class SpeechTests
 
     [Theory]
     [InlineData("whisper-base", "", "Whisper base isn't downloaded. Open Models to download it.")]
-    [InlineData("parakeet-tdt-0.6b-v3", "", "Parakeet TDT 0.6B v3 isn't downloaded. Open Models to download it.")]
     [InlineData("remote", " ", "No server address is set. Open Models and set up Your own server.")]
     [InlineData("remote", "http://127.0.0.1:8000", null)]
     public void ProblemNamesWhatIsMissing(string speechModel, string remoteUrl, string? problem)

@@ -25,14 +25,13 @@ public static class WordOccurrences
                 {
                     Start = joined.Start,
                     End = Math.Max(joined.End, hit.End),
-                    Mute = joined.Mute,
                     Hits = [.. joined.Hits, hit],
                 };
                 continue;
             }
             occurrences.Add(new WordOccurrence { Start = hit.Start, End = hit.End, Hits = [hit] });
         }
-        return occurrences.OrderBy(occurrence => occurrence.Start).ToList();
+        return occurrences;
     }
 
     /// <summary>Fills in what the review shows beside each occurrence: the subtitle line on screen

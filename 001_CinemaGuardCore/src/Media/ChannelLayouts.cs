@@ -39,15 +39,9 @@ public static class ChannelLayouts
     /// <summary>The centre and the front channels that carry dialogue with it in a film mix.</summary>
     public static IReadOnlyList<string> DialogueChannels { get; } = ["FC", "FL", "FR", "FLC", "FRC"];
 
-    /// <summary>The layout's channels in order, or null when the layout is unknown (e.g. "6 channels").</summary>
-    public static IReadOnlyList<string>? ChannelsFor(string? layout)
-    {
-        if (string.IsNullOrWhiteSpace(layout)) return null;
-        if (Layouts.TryGetValue(layout.Trim(), out var channels)) return channels;
-        // A custom layout is spelt out channel by channel, e.g. "FL+FR+FC".
-        var named = layout.Trim().Split('+');
-        return named.All(Names.ContainsKey) ? named : null;
-    }
+    /// <summary>The layout's channels in order, or null when the layout is unknown (e.g. "6 channels", or a custom "2 channels (FC+LFE)").</summary>
+    public static IReadOnlyList<string>? ChannelsFor(string? layout) =>
+        layout is not null && Layouts.TryGetValue(layout.Trim(), out var channels) ? channels : null;
 
     public static bool HasFrontCenter(string? layout) => ChannelsFor(layout)?.Contains("FC") == true;
 

@@ -58,6 +58,8 @@ public static partial class CueBuilder
         return attached;
     }
 
+    /// <summary>A cue that cannot hold its words inside the reading limit is cut
+    /// into shorter pieces by word timing, never by gaps.</summary>
     private static List<Piece> SplitDense(Piece cue, double maxCps)
     {
         var rate = Cps(cue.Text, cue.Start, cue.End);

@@ -5,6 +5,7 @@ namespace CinemaGuard.Core.Phonon;
 /// <summary>Docker image tags: what to follow, and how to show a pull's progress.</summary>
 public static partial class DockerImages
 {
+    /// <summary>An image reference split into its name and tag; without a tag it is <c>latest</c>.</summary>
     public static (string Repository, string Tag) Split(string image)
     {
         string trimmed = image.Trim();
@@ -16,6 +17,11 @@ public static partial class DockerImages
         return colon > slash ? (trimmed[..colon], trimmed[(colon + 1)..]) : (trimmed, "latest");
     }
 
+    /// <summary>
+    /// Whether <paramref name="tag"/> is an earlier release than
+    /// <paramref name="than"/>, for the versions this adapter's images use: two
+    /// or three numeric parts.
+    /// </summary>
     public static bool IsOlder(string tag, string than)
     {
         // Tags like "latest", "v1.2" or a bare "1" fail to parse, so they are never older.

@@ -45,7 +45,7 @@ public sealed partial class CensorPipeline
         {
             Log.Info($"{item.Stem}: no subtitle track used: {reason}.");
         }
-        return (null, "None", reason);
+        return (null, "None", null);
 
         async Task<(List<Cue>?, string, string?)?> ReadTrackAsync(MediaStreamInfo stream)
         {

@@ -41,12 +41,12 @@ public static class OutputPathPolicy
     /// <summary>An audio file's output keeps its own extension, lower-cased, with the dot.</summary>
     public static string AudioFileExtension(string path) => Path.GetExtension(path).ToLowerInvariant();
 
-    /// <summary>MP4 when chosen and every audio track that is copied fits it; MKV otherwise.</summary>
-    private static string VideoExtension(AppSettings settings, MediaStreamInfo audio, List<MediaStreamInfo> otherAudio)
-    {
-        var copied = settings.KeepOtherAudioTracks ? otherAudio.Prepend(audio) : [audio];
-        return settings.OutputContainer == OutputContainer.Mp4 && copied.All(stream => AudioCodecPolicy.FitsMp4(stream.CodecName))
+    /// <summary>
+    /// MP4 when chosen and every audio track that is copied fits it; MKV otherwise. The caller
+    /// passes the other tracks only when they are kept.
+    /// </summary>
+    private static string VideoExtension(AppSettings settings, MediaStreamInfo audio, List<MediaStreamInfo> otherAudio) =>
+        settings.OutputContainer == OutputContainer.Mp4 && otherAudio.Prepend(audio).All(stream => AudioCodecPolicy.FitsMp4(stream.CodecName))
             ? "mp4"
             : "mkv";
-    }
 }

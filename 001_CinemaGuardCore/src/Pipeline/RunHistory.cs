@@ -115,7 +115,7 @@ public sealed partial class RunHistory
 					continue;
 				// The counter advances even when similarity is zero, so unlike runs still age the
 				// older ones.
-				var weight = Similarity(kind, features, s.Features) * Math.Pow(0.98, counted++);
+				var weight = Similarity(kind, features, s.Features) * Math.Pow(AgeDecay, counted++);
 				if (weight <= 0)
 					continue;
 				// Stored as seconds per unit, so runs on files of different sizes can be averaged.
@@ -189,17 +189,9 @@ public sealed partial class RunHistory
 
 	private List<RunSample> Load()
 	{
-		if (_samples is not null)
-			return _samples;
-		try
-		{
-			if (File.Exists(_path))
-				_samples = JsonSerializer.Deserialize<List<RunSample>>(File.ReadAllText(_path), JsonOptions);
-		}
-		catch (Exception ex) { Log.Warn("Could not read the run history: " + ex.Message); }
 		// This covers a missing file, a failed read and a file holding JSON null. After a failed
 		// read, the next Save replaces the file with only the new samples.
-		return _samples ??= [];
+		return _samples ??= ReadSamples();
 	}
 
 	private void Save(List<RunSample> samples)

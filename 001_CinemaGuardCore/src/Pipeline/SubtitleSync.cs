@@ -185,7 +185,5 @@ public static class SubtitleSync
 public enum SubtitleSyncOutcome
 {
     /// <summary>Both ends were within <see cref="SubtitleSync.InStepSeconds"/>: the file was left as it is.</summary>
-    AlreadyInSync,
-    /// <summary>The cues were laid onto the film's clock and the file saved, its old version kept.</summary>
-    Retimed
+    AlreadyInSync
 }

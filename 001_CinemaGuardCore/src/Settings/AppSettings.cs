@@ -11,7 +11,7 @@ namespace CinemaGuard.Core.Settings;
 public sealed class AppSettings
 {
     /// <summary>The affix used when the user's own is empty or holds nothing a file name can carry.</summary>
-    public const string DefaultAffix = "-censored";
+    private const string DefaultAffix = "-censored";
 
     // ── Filter ──────────────────────────────────────────────────
 

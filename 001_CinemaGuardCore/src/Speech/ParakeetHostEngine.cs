@@ -86,8 +86,7 @@ internal sealed class ParakeetHostEngine : IDisposable
                     // words in the padding are reported once.
                     words.AddRange(WordsOf(streams[k].Result, offset, piece.To / (double)SampleRate)
                         .Where(w => piece.Owns((w.Start + w.End) / 2)));
-                    // Progress counts core samples, not padded ones, so overlapping cores can push
-                    // the total slightly past 100.
+                    // Progress counts core samples, not padded ones.
                     done += piece.CoreLength;
                 }
             }

@@ -6,7 +6,7 @@ namespace CinemaGuard.Core.Speech;
 /// </summary>
 public static class SpeechPaths
 {
-    public static string Root { get; set; } =
+    public static string Root { get; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CinemaGuard");
 
     /// <summary>The engine packs' parent; each pack's RelativeFolder starts with "engines\".</summary>

@@ -21,11 +21,6 @@ public static class SubtitleFormatter
     /// break must never glue two words together.</remarks>
     public static string FormatCue(string text, bool singleLine = false, bool highlight = false)
     {
-        if (string.IsNullOrEmpty(text))
-        {
-            return string.Empty;
-        }
-
         // ASS line breaks and hard spaces can still sit in text that was not read as ASS.
         var plain = TagRegex.Replace(text.Replace("\\N", "\n", StringComparison.Ordinal)
             .Replace("\\n", "\n", StringComparison.Ordinal)
@@ -35,6 +30,5 @@ public static class SubtitleFormatter
 
     /// <summary>Every run of white space (line breaks, tabs, no-break spaces) becomes one space.
     /// The ends are not trimmed.</summary>
-    public static string NormaliseSpace(string text) =>
-        string.IsNullOrEmpty(text) ? string.Empty : SpaceRegex.Replace(text, " ");
+    public static string NormaliseSpace(string text) => SpaceRegex.Replace(text, " ");
 }
