@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using CinemaGuard.Core.Logging;
 using CinemaGuard.Core.Phonon;
 using CinemaGuard.Core.Settings;
@@ -23,15 +22,12 @@ public sealed class PhononTests
         Environment.SetEnvironmentVariable("DOCKER_STUB_STATE", Path.Combine(_temp, "docker"));
     }
 
-    private static string Stub(string name, [CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", name));
-
     private static AppSettings Settings(PhononRuntimeMode runtime, string image = Image)
     {
         var settings = AppSettings.CreateDefault();
-        settings.DockerPath = Stub("docker/docker");
+        settings.DockerPath = TestMedia.Stub("docker/docker");
         settings.DockerImage = image;
-        settings.LocalFermionPath = Stub("fermion/fermion");
+        settings.LocalFermionPath = TestMedia.Stub("fermion/fermion");
         settings.PhononRuntime = runtime;
         settings.PhononHotwords = "Frodo, Gandalf";
         settings.StartDockerDesktop = false;
@@ -53,8 +49,8 @@ public sealed class PhononTests
         Assert.True(ok, summary);
         Assert.Contains(seen, percent => percent is > 0 and < 100);
         Assert.Equal(100, seen[^1]);
-        Assert.True(await phonon.ImageExistsAsync(Stub("docker/docker"), Image, default));
-        Assert.False(await phonon.ImageExistsAsync(Stub("docker/docker"), "ghcr.io/velvavex/phonon-cuda:1.0.9", default));
+        Assert.True(await phonon.ImageExistsAsync(TestMedia.Stub("docker/docker"), Image, default));
+        Assert.False(await phonon.ImageExistsAsync(TestMedia.Stub("docker/docker"), "ghcr.io/velvavex/phonon-cuda:1.0.9", default));
     }
 
     [Theory]
@@ -88,8 +84,8 @@ public sealed class PhononTests
         File.WriteAllText(video, "");
         var subloader = new SubloaderService(_runner);
 
-        var first = await subloader.DownloadAsync(Stub("subloader/subloader-cli"), video, "en", default);
-        var second = await subloader.DownloadAsync(Stub("subloader/subloader-cli"), video, "en", default);
+        var first = await subloader.DownloadAsync(TestMedia.Stub("subloader/subloader-cli"), video, "en", default);
+        var second = await subloader.DownloadAsync(TestMedia.Stub("subloader/subloader-cli"), video, "en", default);
 
         Assert.True(first.Success, first.Message);
         Assert.Equal(Path.Combine(_temp, "My Film.en.srt"), first.SubtitlePath);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CinemaGuard.Core.Phonon;
@@ -103,9 +102,6 @@ public class PipelineTests
         return Start(Path.Combine(AppContext.BaseDirectory, "HeadlessRun.dll"), arguments);
     }
 
-    private static string Stub(string name, [CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", name));
-
     [Fact]
     public void ExampleMutesTheFilteredWordsAndMasksTheSubtitles()
     {
@@ -172,7 +168,7 @@ public class PipelineTests
                 server.StandardOutput.ReadLine();   // "Listening on ..."
                 break;
             case "Docker":
-                Assert.Equal(0, Start(Stub("docker/docker"), ["pull", AppSettings.CreateDefault().DockerImage]).ExitCode);
+                Assert.Equal(0, Start(TestMedia.Stub("docker/docker"), ["pull", AppSettings.CreateDefault().DockerImage]).ExitCode);
                 break;
             case "Local":
                 foreach (var phonon in new[] { SpeechCatalog.PhononEnglish.Phonon!, SpeechCatalog.PhononMultilingual.Phonon! })
@@ -192,9 +188,9 @@ public class PipelineTests
                 settings.SpeechModel = engine is "Docker" or "Local" ? SpeechCatalog.PairId : engine;
                 settings.RemoteUrl = $"http://127.0.0.1:{port}";
                 settings.PhononRuntime = engine == "Local" ? PhononRuntimeMode.Local : PhononRuntimeMode.Docker;
-                settings.DockerPath = Stub("docker/docker");
+                settings.DockerPath = TestMedia.Stub("docker/docker");
                 settings.StartDockerDesktop = false;
-                settings.LocalFermionPath = Stub("fermion/fermion");
+                settings.LocalFermionPath = TestMedia.Stub("fermion/fermion");
             });
 
             Assert.Equal(HeadlessExitCodes.Success, exitCode);

@@ -19,6 +19,10 @@ public static class TestMedia
             .Select(folder => Path.Combine(folder, name)).FirstOrDefault(File.Exists)
         ?? throw new InvalidOperationException($"{name} is not on PATH");
 
+    /// <summary>A stand-in under stubs/, found from this file's place in the checkout.</summary>
+    public static string Stub(string name, [CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", name));
+
     /// <summary>A new empty folder under the system's temporary folder.</summary>
     public static string TempFolder()
     {
