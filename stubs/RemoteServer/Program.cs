@@ -2,13 +2,13 @@
 // server RemoteTranscriber talks to under "Your own server". It listens on 127.0.0.1 only, reads
 // the multipart upload, and answers in the verbose_json shape with the duration of the uploaded
 // wav; no speech model runs here, so it hears no words.
-//   dotnet run --project stubs/RemoteServer -- [port]     (or REMOTE_SERVER_PORT; default 8000)
+//   dotnet run --project stubs/RemoteServer -- [port]     (default 8000)
 using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-var port = args.Length > 0 ? int.Parse(args[0]) : int.Parse(Environment.GetEnvironmentVariable("REMOTE_SERVER_PORT") ?? "8000");
+var port = args.Length > 0 ? int.Parse(args[0]) : 8000;
 using var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();

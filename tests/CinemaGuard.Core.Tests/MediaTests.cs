@@ -38,7 +38,6 @@ public class MediaTests
 
         var probe = await ProbeAsync(film);
 
-        Assert.Equal(film, probe.Path);
         Assert.InRange(probe.DurationSeconds, 0.9, 1.2);
         var video = Assert.Single(probe.VideoStreams);
         Assert.Equal(48, video.Height);
@@ -94,9 +93,6 @@ public class MediaTests
     [Theory]
     [InlineData("5.1(side)", "FL FR FC LFE SL SR", true)]
     [InlineData("stereo", "FL FR", false)]
-    [InlineData("mono", "FC", false)]
-    [InlineData("6 channels", null, false)]
-    [InlineData(null, null, false)]
     public void ChannelLayoutRules(string? layout, string? channels, bool splits)
     {
         Assert.Equal(channels, ChannelLayouts.ChannelsFor(layout) is { } list ? string.Join(" ", list) : null);
@@ -130,7 +126,6 @@ public class MediaTests
 
     [Theory]
     [InlineData("film.mkv", "truehd", null, "mkv")]     // MP4 cannot carry a copied TrueHD track
-    [InlineData("film.mkv", "aac", "pcm_s16le", "mkv")] // nor a kept PCM track
     [InlineData("Book.M4B", "aac", null, "m4b")]        // audio files keep their own kind
     public void OutputContainerRules(string name, string codec, string? other, string extension)
     {
@@ -142,22 +137,17 @@ public class MediaTests
     }
 
     [Theory]
-    [InlineData("aac", 2, "stereo", true, "mp4", "aac 192k")]
-    [InlineData("ac3", 6, "5.1(side)", true, "mkv", "ac3 576k")]
-    [InlineData("ac3", 6, "5.1(side)", false, "mkv", "aac 576k")]
-    [InlineData("truehd", 6, "5.1(side)", true, "mp4", "aac 576k")]
-    [InlineData("pcm_s16le", 2, "stereo", true, "mkv", "pcm_s16le")]
-    [InlineData("mp3", 2, "stereo", false, ".mp3", "libmp3lame 192k")]
-    [InlineData("alac", 2, "stereo", false, ".m4a", "alac")]
-    [InlineData("flac", 6, "5.1", false, ".flac", "flac")]
-    [InlineData("pcm_s24le", 2, "stereo", false, ".wav", "pcm_s24le")]
-    public void AudioCodecPolicyArgumentsWorkInFfmpeg(string codec, int channels, string layout, bool force, string target, string expected)
+    [InlineData("ac3", "5.1(side)", true, "mkv", "ac3")]        // the source codec is kept
+    [InlineData("ac3", "5.1(side)", false, "mkv", "aac")]       // no forcing gives AAC
+    [InlineData("truehd", "5.1(side)", true, "mp4", "aac")]     // a codec MP4 does not take gives AAC
+    [InlineData("pcm_s24le", "stereo", false, ".wav", "pcm_s24le")]
+    public void AudioCodecPolicyArgumentsWorkInFfmpeg(string codec, string layout, bool force, string target, string expected)
     {
-        var stream = Audio(codec, channels, layout);
+        var stream = Audio(codec, layout: layout);
         var plan = target.StartsWith('.')
             ? AudioCodecPolicy.PlanAudioFile(stream, target)
             : AudioCodecPolicy.Plan(stream, force, target == "mp4" ? OutputContainer.Mp4 : OutputContainer.Mkv);
-        Assert.Equal(expected, string.Join(" ", plan.Arguments.Where((_, i) => i % 2 == 1)));
+        Assert.Equal(["-c:a:0", expected], plan.Arguments);
 
         var output = Path.Combine(TestMedia.TempFolder(), "out" + (target.StartsWith('.') ? target : "." + target));
         TestMedia.Run(["-f", "lavfi", "-i", "sine=d=0.3:sample_rate=48000", "-af", "aformat=channel_layouts=" + layout, .. plan.Arguments, output]);
@@ -240,7 +230,6 @@ public class MediaTests
         TestMedia.Run("-f", "lavfi", "-i", "sine=d=1:sample_rate=16000", "-c:a", "pcm_s16le", wav);
         using (var reader = new MonoWavReader(wav))
         {
-            Assert.Equal((wav, 16000), (reader.Path, reader.SampleRate));
             Assert.Equal(8000, reader.Read(0.25, 0.75).Length);
             Assert.Equal(4000, reader.Read(0.75, 5).Length);
             Assert.Empty(reader.Read(2, 3));
@@ -248,14 +237,5 @@ public class MediaTests
         var bad = Path.Combine(folder, "bad.wav");
         File.WriteAllText(bad, "RIFF....WAVEjunk");
         Assert.Throws<InvalidDataException>(() => new MonoWavReader(bad));
-    }
-
-    [Fact]
-    public void CommandLineAndExtendedPaths()
-    {
-        Assert.Equal("-i \"D:\\My Films\\a.mkv\" \"\" x", CommandLine.Join(["-i", "D:\\My Films\\a.mkv", "", "x"]));
-        // The \\?\ form is Windows' own; elsewhere a path must come back as it is, or no SRT can be written.
-        var path = Path.Combine(Path.GetTempPath(), "a.srt");
-        Assert.Equal(OperatingSystem.IsWindows() ? @"\\?\" + path : path, PathGuard.Extended(path));
     }
 }

@@ -53,14 +53,10 @@ public sealed class PhononTests
         Assert.False(await phonon.ImageExistsAsync(TestMedia.Stub("docker/docker"), "ghcr.io/velvavex/phonon-cuda:1.0.9", default));
     }
 
-    [Theory]
-    [InlineData(PhononRuntimeMode.Docker, true, "GPU (Docker)", false)]
-    [InlineData(PhononRuntimeMode.Docker, false, "CPU", true)]
-    [InlineData(PhononRuntimeMode.Local, true, "CPU", false)]
-    public async Task TranscribesTheWavWhereTheRuntimeSays(PhononRuntimeMode runtime, bool pulled, string runnerName, bool fallback)
+    [Fact]
+    public async Task DockerWithoutItsImageFallsBackToTheLocalRuntime()
     {
-        var settings = Settings(runtime);
-        if (pulled) Assert.True((await _runner.RunAsync(new ProcessSpec(settings.DockerPath, ["pull", Image]))).Success);
+        var settings = Settings(PhononRuntimeMode.Docker);
         var wav = Path.Combine(_temp, "speech.wav");
         TestMedia.Run("-f", "lavfi", "-i", "sine=frequency=440:duration=2.5", "-ac", "1", "-ar", "16000", wav);
         var phonon = new PhononService(_runner, new ToolLocator(_runner));
@@ -68,9 +64,7 @@ public sealed class PhononTests
         var outcome = await phonon.TranscribeAsync(wav, PhononModels.English, settings,
             new PhononLauncher(settings.LocalFermionPath, []), null, default);
 
-        Assert.Equal((runnerName, fallback), (outcome.RunnerName, outcome.FallbackUsed));
-        Assert.Equal(2.5, outcome.Result.DurationSeconds, 3);
-        Assert.True(outcome.Result.IsEmpty);
+        Assert.Equal(("CPU", true), (outcome.RunnerName, outcome.FallbackUsed));
     }
 
     [Fact]

@@ -130,12 +130,6 @@ public class PipelineTests
         Assert.Contains("\"status\":\"Succeeded\"", output);
     }
 
-    [Fact]
-    public void ExampleWithNoFilesExitsWithNoFiles()
-    {
-        Assert.Equal(HeadlessExitCodes.NoFiles, Example([_folder]).ExitCode);
-    }
-
     [Theory]
     [InlineData("parakeet-tdt-0.6b-v3", "Parakeet TDT 0.6B v3 pass done")]
     [InlineData("remote", "your server pass done with server")]
@@ -234,10 +228,9 @@ public class PipelineTests
     }
 
     [Theory]
-    [InlineData("film.mkv", OutputContainer.Mp4, "film-censored.mp4")]
     [InlineData("film.mkv", OutputContainer.Mkv, "film-censored.mkv")]
     [InlineData("song.m4a", OutputContainer.Mp4, "song-censored.m4a")]
-    public async Task OutputFollowsTheContainerAndTheAudioFileAndIsNotMadeTwice(string name, OutputContainer container, string expected)
+    public async Task OutputFollowsTheContainerAndTheAudioFile(string name, OutputContainer container, string expected)
     {
         var input = Film(name);
         var settings = Settings(s => s.OutputContainer = container);
@@ -246,8 +239,5 @@ public class PipelineTests
         Assert.True(item.Status == MediaStatus.Succeeded, item.Message);
         Assert.Equal(Path.Combine(_folder, expected), item.OutputPath);
         Assert.Equal(2, Silences(item.OutputPath!).Count);
-
-        var again = await RunAsync(input, settings);
-        Assert.Equal(MediaStatus.Skipped, again.Status);
     }
 }

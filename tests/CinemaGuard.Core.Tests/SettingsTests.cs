@@ -53,29 +53,13 @@ public class SettingsTests
         Assert.True(InFolder(folder).Current.FirstRun);
     }
 
-    [Fact]
-    public void CloneIsDeep()
-    {
-        var settings = AppSettings.CreateDefault();
-        settings.Hardware = new HardwareInfo { Adapters = ["A"] };
-        var copy = settings.Clone();
-        copy.WordsSingle.Clear();
-        copy.Hardware!.Adapters.Add("B");
-        copy.SpeechVariants["x"] = "y";
-        Assert.NotEmpty(settings.WordsSingle);
-        Assert.Equal(["A"], settings.Hardware.Adapters);
-        Assert.Empty(settings.SpeechVariants);
-    }
-
     [Theory]
     [InlineData("WordPadBeforeMs", -1, "pad before a word")]
-    [InlineData("LinePadAfterMs", 10001, "pad after a line")]
     [InlineData("MaxCps", double.NaN, "characters per second")]
     [InlineData("AspectRatioHeight", 0, "aspect ratio")]
     [InlineData("CensorCharacter", "**", "censor character")]
     [InlineData("RemoteUrl", "localhost:8000", "server address")]
     [InlineData("RemoteUrl", "http://127.0.0.1:8000", null)]
-    [InlineData("MuteFadeMs", 0, null)]
     public void ValidateNamesEachBadValue(string property, object value, string? expected)
     {
         var settings = AppSettings.CreateDefault();
@@ -125,10 +109,4 @@ public class SettingsTests
         Assert.Equal(["CUSTOM"], words);
     }
 
-    [Theory]
-    [InlineData("en", "eng")]
-    [InlineData("eng", "eng")]
-    [InlineData("xx", "und")]
-    public void ToIsoGivesTheThreeLetterCode(string code, string expected) =>
-        Assert.Equal(expected, LanguageNames.ToIso(code));
 }

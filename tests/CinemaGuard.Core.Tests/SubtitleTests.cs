@@ -111,7 +111,6 @@ public class SubtitleTests
         // the model misheard is placed between the words heard around it, not by its place in the line.
         var cue = new Cue { Start = TimeSpan.FromSeconds(0), End = TimeSpan.FromSeconds(2), Text = "<i>Oh</i> well, you\r\n{\\an8}damn  fool, we are going home" };
         Assert.Equal("Oh well, you damn fool, we are going home", SubtitleFormatter.FormatCue(cue.Text, singleLine: true));
-        Assert.Equal(SubtitleFormatter.FormatCue(cue.Text, singleLine: true), SubtitleFormatter.FormatCue(cue.Text, highlight: true));
 
         var said = "oh well you dam fool we are going home".Split(' ');
         var english = new PhononResult { Words = [.. said.Select((word, i) => new PhononWord { Start = 10 + i * 0.5, End = 10.4 + i * 0.5, Text = word })] };

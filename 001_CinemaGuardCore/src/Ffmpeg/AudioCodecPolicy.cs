@@ -30,7 +30,7 @@ public static class AudioCodecPolicy
         {
             encoder = "aac";
         }
-        return For(encoder, stream.Channels);
+        return For(encoder);
     }
 
     /// <summary>An audio file keeps its extension, so the codec is the one that extension holds.</summary>
@@ -45,28 +45,10 @@ public static class AudioCodecPolicy
         ".opus" => "libopus",
         ".wma" => "wmav2",
         _ => SameEncoder(stream.CodecName) ?? "aac",
-    }, stream.Channels);
+    });
 
     private static string? SameEncoder(string codec) =>
         codec.StartsWith("pcm_", StringComparison.Ordinal) ? codec : Encoders.GetValueOrDefault(codec);
 
-    private static AudioCodecPlan For(string encoder, int? channels)
-    {
-        List<string> arguments = ["-c:a:0", encoder];
-        // Lossy encoders get 96 kb/s a channel (192k stereo, 576k 5.1), within each one's limit.
-        var ceiling = encoder switch
-        {
-            "flac" or "alac" => 0,
-            _ when encoder.StartsWith("pcm_", StringComparison.Ordinal) => 0,
-            "libmp3lame" or "wmav2" => 320,
-            "mp2" => 384,
-            "ac3" => 640,
-            _ => 1536,
-        };
-        if (ceiling > 0)
-        {
-            arguments.AddRange(["-b:a:0", Math.Min(ceiling, 96 * Math.Max(1, channels ?? 2)) + "k"]);
-        }
-        return new AudioCodecPlan(arguments);
-    }
+    private static AudioCodecPlan For(string encoder) => new(["-c:a:0", encoder]);
 }

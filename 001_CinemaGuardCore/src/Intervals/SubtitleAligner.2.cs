@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using CinemaGuard.Core.Phonon;
-using CinemaGuard.Core.Subtitles;
-
 namespace CinemaGuard.Core.Intervals;
 
 public sealed record SyncFit(bool Accepted, double Slope, double Intercept, int Anchors, double MedianResidual)

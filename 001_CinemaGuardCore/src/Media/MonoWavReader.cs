@@ -23,7 +23,6 @@ public sealed class MonoWavReader : IDisposable
         {
             using var reader = new BinaryReader(_stream, System.Text.Encoding.UTF8, leaveOpen: true);
             (_channels, SampleRate, var size) = WaveFile.ReadHeader(reader);
-            if (_channels < 1) throw new InvalidDataException("Only 16-bit wav files are supported.");
             _dataStart = _stream.Position;
             _frames = size / 2 / _channels;
         }

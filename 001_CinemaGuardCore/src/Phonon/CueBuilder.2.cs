@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CinemaGuard.Core.Subtitles;
 
 namespace CinemaGuard.Core.Phonon;
 
@@ -22,6 +21,8 @@ public static partial class CueBuilder
     private static List<List<PhononWord>> AttachWords(List<PhononSegment> segments, List<PhononWord> words)
     {
         var attached = new List<List<PhononWord>>(segments.Count);
+        // The position is shared across segments, so each word is looked at in order and at most
+        // once.
         var j = 0;
         foreach (var segment in segments)
         {
@@ -50,7 +51,7 @@ public static partial class CueBuilder
 
             var join = string.Join(" ", list.Select(w => w.Text));
             // Words pair with a segment only if they rebuild its text exactly; otherwise the
-            // segment cannot be split by words.
+            // segment cannot be split by words, though the words stay consumed.
             attached.Add(string.Equals(join, segment.Text, StringComparison.Ordinal)
                 ? list
                 : []); // normalization changed the text; keep it whole rather than pair them up wrongly
@@ -63,6 +64,7 @@ public static partial class CueBuilder
     private static List<Piece> SplitDense(Piece cue, double maxCps)
     {
         var rate = Cps(cue.Text, cue.Start, cue.End);
+        // Fewer than two words leaves nothing to split.
         if (cue.Words.Count < 2 || rate <= maxCps) return [cue];
 
         (double Excess, int Difference, int Cut)? best = null;
@@ -79,6 +81,8 @@ public static partial class CueBuilder
             var firstEnd = first[^1].End;
             var restStart = rest[0].Start;
             var restEnd = rest[^1].End;
+            // Halves are measured by their words' timing, so silence before or after does not
+            // count.
             if (firstEnd - firstStart < MinPieceSeconds || restEnd - restStart < MinPieceSeconds) continue;
 
             // Excess is rounded to three places so tiny float differences do not decide between
@@ -100,6 +104,7 @@ public static partial class CueBuilder
         var chosen = best.Value.Cut;
         var left = cue.Words.Take(chosen).ToList();
         var right = cue.Words.Skip(chosen).ToList();
+        // The left half ends no later than the right half's first word, so the halves cannot overlap.
         var split = new Piece
         {
             Start = left[0].Start,

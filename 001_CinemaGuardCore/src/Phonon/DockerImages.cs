@@ -1,8 +1,6 @@
-using System.Text.RegularExpressions;
-
 namespace CinemaGuard.Core.Phonon;
 
-/// <summary>Docker image tags: what to follow, and how to show a pull's progress.</summary>
+/// <summary>Docker image tags: what to follow.</summary>
 public static partial class DockerImages
 {
     /// <summary>An image reference split into its name and tag; without a tag it is <c>latest</c>.</summary>

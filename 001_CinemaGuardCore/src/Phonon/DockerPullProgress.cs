@@ -60,7 +60,10 @@ public sealed partial class DockerPullProgress
     /// </summary>
     public bool IsIndeterminate => _layers.Count == 0;
 
-    /// <summary>Progress as a percentage of the pull.</summary>
+    /// <summary>
+    /// Progress as a percentage of the pull; each layer is worth 0 to 100. Example: states 2, 1 and 0
+    /// give 3 × 50 / 3 = 50 %.
+    /// </summary>
     /// <remarks>
     /// Each layer counts twice. A pull runs in two phases, and the local half is
     /// the order of milliseconds on a fast disk while the network half is

@@ -34,6 +34,9 @@ public sealed class ScanResult
 	/// </summary>
 	public required string SettingsKey { get; init; }
 	public bool Reviewed { get; set; }
+	/// <summary>
+	/// Occurrences not muted are the ones left in the audio.
+	/// </summary>
 	public int LeftInCount => Occurrences.Count(occurrence => !occurrence.Mute);
 	/// <summary>
 	/// Field order and separators are part of the key, so changing either makes every remembered
@@ -45,8 +48,11 @@ public sealed class ScanResult
 		settings.EstimatedPadBeforeMs, settings.EstimatedPadAfterMs, settings.WordPadBeforeMs, settings.WordPadAfterMs, settings.LinePadBeforeMs, settings.LinePadAfterMs,
 		settings.AlignSubtitleFiles, settings.PreferredLanguage, settings.DialogueDownmix,
 		settings.SubtitleGuidedSpeech, settings.SubtitleGuidedPadMs, settings.TrustSubtitlesOnScreen, settings.MatchSubtitleWordCounts,
+		// The engines change what the transcription sees, so results from one
+		// engine must never be reused once another is asked for.
 		string.Join(",", SpeechService.Plan(settings).Passes.Select(pass => pass.CacheKey)));
 
+	/// <summary>The ffmpeg binaries that produced this scan.</summary>
 	internal string Ffmpeg { get; init; } = string.Empty;
 	internal string Ffprobe { get; init; } = string.Empty;
 }
