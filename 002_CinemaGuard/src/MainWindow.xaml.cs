@@ -144,6 +144,7 @@ namespace Cinema_Guard
                 settings.FirstRun = false;
                 settings.SetupGuideShown = true;
                 App.Settings.Save();
+                ModelsPage.ShowGuideOnLoad = true;
             }
 
             // The Tools page is opened whenever no ffmpeg can be found, since the other pages need

@@ -25,6 +25,9 @@ public class SettingsTests
         var first = InFolder(folder);
         Assert.Equal(Path.Combine(folder, "CinemaGuard", "settings.json"), first.SettingsPath);
         Assert.True(first.Current.FirstRun);
+        // A first install has no version yet: MainViewModel.TakeWhatsNew tells it from an update by null.
+        Assert.Null(first.Current.LastRunVersion);
+        Assert.Null(first.Current.PendingUpdateVersion);
 
         var edited = first.Current.Clone();
         edited.WordsFull = ["OH MY GOD"];
@@ -74,7 +77,10 @@ public class SettingsTests
     public void NormaliseUpperCasesTrimsAndDropsRepeats()
     {
         var settings = new AppSettings { WordsFull = [" oh my god ", "OH MY GOD", "", "Damn"], WordsSingle = ["shit", "Shit ", "  "] };
+        var full = settings.WordsFull;
         settings.Normalise();
+        // In place: the Filter page's rows go on editing the list that the settings hold.
+        Assert.Same(full, settings.WordsFull);
         Assert.Equal(["OH MY GOD", "DAMN"], settings.WordsFull);
         Assert.Equal(["SHIT"], settings.WordsSingle);
     }

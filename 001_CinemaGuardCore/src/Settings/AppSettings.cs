@@ -109,8 +109,9 @@ public sealed class AppSettings
 
     public bool FirstRun { get; set; } = true;
     public bool SetupGuideShown { get; set; }
-    public string LastRunVersion { get; set; } = string.Empty;
-    public string PendingUpdateVersion { get; set; } = string.Empty;
+    /// <summary>Null until the first start has run: a first install is told from an update by it.</summary>
+    public string? LastRunVersion { get; set; }
+    public string? PendingUpdateVersion { get; set; }
 
     public static AppSettings CreateDefault() => new();
 
@@ -145,14 +146,21 @@ public sealed class AppSettings
         return errors;
     }
 
-    /// <summary>Both word lists upper-cased and trimmed, without blanks or repeats.</summary>
+    /// <summary>
+    /// Both word lists upper-cased and trimmed, without blanks or repeats. The lists are cleaned in
+    /// place, so the Filter page's rows go on editing the lists these settings hold.
+    /// </summary>
     public void Normalise()
     {
-        WordsFull = Clean(WordsFull);
-        WordsSingle = Clean(WordsSingle);
+        Clean(WordsFull);
+        Clean(WordsSingle);
 
-        static List<string> Clean(List<string> words) =>
-            [.. words.Select(word => word.Trim().ToUpperInvariant()).Where(word => word.Length > 0).Distinct(StringComparer.Ordinal)];
+        static void Clean(List<string> words)
+        {
+            List<string> clean = [.. words.Select(word => word.Trim().ToUpperInvariant()).Where(word => word.Length > 0).Distinct(StringComparer.Ordinal)];
+            words.Clear();
+            words.AddRange(clean);
+        }
     }
 
     /// <summary>

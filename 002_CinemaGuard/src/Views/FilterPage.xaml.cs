@@ -111,16 +111,17 @@ public sealed partial class FilterPage : Page
     private void ApplyCustomWords()
     {
         var familyWords = FilterCatalog.Roots.SelectMany(FilterCatalog.Associated).ToHashSet(StringComparer.Ordinal);
-        _settings.WordsFull = MergeFamilyWords(_settings.WordsFull, familyWords, FullCustom.Text);
-        _settings.WordsSingle = MergeFamilyWords(_settings.WordsSingle, familyWords, SingleCustom.Text);
+        MergeFamilyWords(_settings.WordsFull, familyWords, FullCustom.Text);
+        MergeFamilyWords(_settings.WordsSingle, familyWords, SingleCustom.Text);
         _settings.Normalise();
     }
 
-    private static List<string> MergeFamilyWords(IReadOnlyCollection<string> current, HashSet<string> familyWords, string customText)
+    private static void MergeFamilyWords(List<string> merged, HashSet<string> familyWords, string customText)
     {
         // Only family spellings survive from the current list, so custom words that were deleted
-        // from the text box drop out. The family checkboxes already changed this list directly.
-        var merged = current.Where(familyWords.Contains).ToList();
+        // from the text box drop out. The family checkboxes already changed this list directly,
+        // and it is merged in place, so the rows go on editing the list the settings hold.
+        merged.RemoveAll(word => !familyWords.Contains(word));
         // Splitting on both '\r' and '\n' copes with either line ending. Blank lines and
         // surrounding spaces are dropped.
         foreach (var word in customText.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
@@ -131,7 +132,6 @@ public sealed partial class FilterPage : Page
             var upper = word.ToUpperInvariant();
             if (upper.Length > 0 && !merged.Contains(upper)) merged.Add(upper);
         }
-        return merged;
     }
 
     /// <summary>
