@@ -71,21 +71,36 @@ public sealed class PhononTests
     public async Task SubloaderReturnsTheCopiedSubtitleThenTheQuotaMessage()
     {
         var site = Directory.CreateDirectory(Path.Combine(_temp, "site")).FullName;
+        File.WriteAllText(Path.Combine(site, "My Film.de.srt"), "1\n00:00:01,000 --> 00:00:02,500\nHallo.\n");
         File.WriteAllText(Path.Combine(site, "My Film.en.srt"), "1\n00:00:01,000 --> 00:00:02,500\nHello there.\n");
         File.WriteAllText(Path.Combine(site, "quota"), "1");
         Environment.SetEnvironmentVariable("SUBLOADER_SITE", site);
-        var video = Path.Combine(_temp, "My Film.mkv");
+        // "Videos" holds "de" too, and the English file is copied last, so it is the newest.
+        var videos = Directory.CreateDirectory(Path.Combine(_temp, "Videos")).FullName;
+        var video = Path.Combine(videos, "My Film.mkv");
         File.WriteAllText(video, "");
         var subloader = new SubloaderService(_runner);
 
-        var first = await subloader.DownloadAsync(TestMedia.Stub("subloader/subloader-cli"), video, "en", default);
-        var second = await subloader.DownloadAsync(TestMedia.Stub("subloader/subloader-cli"), video, "en", default);
+        var first = await subloader.DownloadAsync(TestMedia.Stub("subloader/subloader-cli"), video, "de", default);
+        var second = await subloader.DownloadAsync(TestMedia.Stub("subloader/subloader-cli"), video, "de", default);
 
         Assert.True(first.Success, first.Message);
-        Assert.Equal(Path.Combine(_temp, "My Film.en.srt"), first.SubtitlePath);
-        Assert.Equal(File.ReadAllText(Path.Combine(site, "My Film.en.srt")), File.ReadAllText(first.SubtitlePath!));
+        Assert.Equal(Path.Combine(videos, "My Film.de.srt"), first.SubtitlePath);
+        Assert.Equal(File.ReadAllText(Path.Combine(site, "My Film.de.srt")), File.ReadAllText(first.SubtitlePath!));
         Assert.True(second.QuotaReached);
         Assert.StartsWith("OpenSubtitles' daily download limit (1 subtitles) is reached. It resets in ", second.Message);
+    }
+
+    [Fact]
+    public void ForeignDialogueIsReportedInItsOwnLanguage()
+    {
+        PhononResult english = new() { Segments = [new() { Start = 0, End = 3, Text = "I don't know anything." }, new() { Start = 20, End = 24, Text = "I have no time to talk to you now." }] };
+        PhononResult spoken = new() { Segments = [new() { Start = 0, End = 3, Text = "私は何も知らないよ" }, new() { Start = 20, End = 24, Text = "Jeg har ikke tid til at tale med dig nu." }] };
+
+        var spans = ForeignLanguageReporter.Analyse(english, spoken);
+
+        Assert.Equal(["ja", "da"], spans.Select(span => span.LanguageCode));
+        Assert.Equal("I have no time to talk to you now.", spans[1].EnglishText);
     }
 
     [Theory]

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using CinemaGuard.Core.Phonon;
+using CinemaGuard.Core.Pipeline;
 using CinemaGuard.Core.Settings;
 using CinemaGuard.Core.Speech;
 using CinemaGuard.Core.Tools;
@@ -68,23 +69,57 @@ public class SpeechTests
     [Fact]
     public async Task RemoteTranscriberSplitsALargeUploadAndPlacesEachPartsWords()
     {
-        var wav = Wav(70);
+        // Three "words" of sound in silence; the second straddles 63.504 s.
+        var wav = Path.Combine(TestMedia.TempFolder(), "speech.wav");
+        TestMedia.Run("-f", "lavfi", "-i", @"aevalsrc=0.5*(between(t\,3\,3.5)+between(t\,63.204\,63.704)+between(t\,128\,128.5)):s=16000:d=130", "-c:a", "pcm_s16le", wav);
         var uploads = new List<(string? Type, long Length)>();
-        // Every part hears one word 3 s into what it was sent.
+        // The server hears each run of sound that lies whole inside the part it was sent.
         using var server = new Server(request =>
         {
             var body = new MemoryStream();
             request.InputStream.CopyTo(body);
             lock (uploads) uploads.Add((request.ContentType, body.Length));
-            return Encoding.UTF8.GetBytes("""{"duration":1,"words":[{"word":"word","start":3.0,"end":3.5}]}""");
+            var bytes = body.ToArray();
+            var data = bytes.AsSpan().IndexOf("RIFF"u8) + 44;
+            var count = BitConverter.ToInt32(bytes, data - 4) / 2;
+            var words = new List<string>();
+            for (int i = 0, start = -1; i <= count; i++)
+            {
+                var sound = i < count && BitConverter.ToInt16(bytes, data + 2 * i) != 0;
+                if (sound && start < 0) start = i;
+                if (sound || start < 0) continue;
+                if (start > 0 && i < count) words.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture, $$"""{"word":"word","start":{{start / 16000.0}},"end":{{i / 16000.0}}}"""));
+                start = -1;
+            }
+            return Encoding.UTF8.GetBytes($$"""{"duration":1,"words":[{{string.Join(",", words)}}]}""");
         });
 
-        // 1 MB holds 30.736 s of audio, so 70 s goes in three parts, each reaching 2 s back.
-        var result = await RemoteTranscriber.TranscribeAsync(new RemoteSpec(server.Url, "", "", 1, ""), wav, null, CancellationToken.None);
+        // 2 MB holds 65.504 s of audio, so 130 s goes in three parts of 61.504 s, each reaching 2 s
+        // either side.
+        var result = await RemoteTranscriber.TranscribeAsync(new RemoteSpec(server.Url, "", "", 2, ""), wav, null, CancellationToken.None);
         Assert.Equal(3, uploads.Count);
-        Assert.All(uploads, upload => Assert.True(upload.Type!.StartsWith("multipart/form-data") && upload.Length < 1024 * 1024));
-        Assert.Equal("3.000 31.736 62.472", string.Join(" ", result.Words.Select(w => w.Start.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture))));
-        Assert.Equal(70, result.DurationSeconds, 2);
+        Assert.All(uploads, upload => Assert.True(upload.Type!.StartsWith("multipart/form-data") && upload.Length < 2 * 1024 * 1024));
+        Assert.Equal("3.000 63.204 128.000", string.Join(" ", result.Words.Select(w => w.Start.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture))));
+        Assert.Equal(130, result.DurationSeconds, 2);
+    }
+
+    [Fact]
+    public void WindowMapGivesEachChannelOnlyTheWordsOfItsOwnPieces()
+    {
+        // One joined run: FL's piece at 0-5 s, then FR's at 6-11 s, both from 10 s in the film.
+        var map = new WindowMap([new(0, 5, 10, "FL"), new(6, 5, 10, "FR")], 11);
+        var joined = new PhononResult
+        {
+            Segments = [new() { Start = 3, End = 8, Text = "left words right words" }],
+            Words = [new() { Start = 3, End = 3.5, Text = "left" }, new() { Start = 4, End = 4.5, Text = "words" },
+                new() { Start = 6.5, End = 7, Text = "right" }, new() { Start = 7.5, End = 8, Text = "words" }],
+        };
+
+        var left = map.MapBack(joined, "FL");
+
+        var segment = Assert.Single(left.Segments);
+        Assert.Equal((13.0, 15.0, "left words"), (segment.Start, segment.End, segment.Text));
+        Assert.Equal(2, left.Words.Count);
     }
 
     [Theory]

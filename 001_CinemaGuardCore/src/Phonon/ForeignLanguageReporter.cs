@@ -78,7 +78,9 @@ public static class ForeignLanguageReporter
 
             var guess = LanguageIdentifier.Identify(segment.Text);
             // Unknown, English or short lines (under 4 tokens) never start or extend a span.
-            var usable = guess.IsKnown && !guess.IsEnglish && LanguageIdentifier.Tokenize(segment.Text).Count >= MinimumTokens;
+            // Japanese and Chinese are written without spaces, so each of their letters counts.
+            var tokens = guess.Code is "ja" or "zh" ? segment.Text.Count(char.IsLetter) : LanguageIdentifier.Tokenize(segment.Text).Count;
+            var usable = guess.IsKnown && !guess.IsEnglish && tokens >= MinimumTokens;
             if (!usable)
             {
                 // A skipped line only ends the span when it is more than 10 s after the span's

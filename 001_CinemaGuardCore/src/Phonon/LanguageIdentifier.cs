@@ -142,14 +142,14 @@ public static class LanguageIdentifier
         ["en"] = ("English", Words("THE AND TO OF YOU THAT IT IS WHAT IN WE ME HE SHE THEY DON'T I'M A FOR ON KNOW LIKE NOT BUT HAVE THIS WITH WAS ARE")),
         ["es"] = ("Spanish", Words("QUE EL LA DE NO SE LO TE ES Y UN UNA POR CON PARA ESTO COMO PERO MI TU AQUI TODO BIEN MUY CUANDO HAY ESTA")),
         ["fr"] = ("French",  Words("QUE JE PAS IL ELLE ON NOUS VOUS LES DES UN UNE EST ET EN POUR DANS AVEC MAIS SUR CE QUI TRES BIEN NE")),
-        ["de"] = ("German",  Words("NICHT UND DER DIE DAS IST ICH DU WIR SIE EIN EINE MIT FÜR AUF ZU DEN DEM ABER WENN WAS WIE MICH")),
+        ["de"] = ("German",  Words("NICHT UND DER DIE DAS IST ICH DU WIR SIE EIN EINE MIT FÜR FUR AUF ZU DEN DEM ABER WENN WAS WIE MICH")),
         ["it"] = ("Italian", Words("CHE NON IL LA DI E UN UNA PER CON SONO MI TI LO LE GLI DELLA COSA BENE ANCHE MOLTO COME")),
         ["pt"] = ("Portuguese", Words("QUE NÃO NAO E O A DE DO DA UM UMA PARA COM ISSO VOCÊ VOCE ELE ELA MAS SE MUITO BEM COMO")),
         ["nl"] = ("Dutch",   Words("DE HET EEN EN VAN IK JE NIET IS DAT DIT OP MET VOOR MAAR WAT WE ZE HIJ ZIJ OOK")),
         ["pl"] = ("Polish",  Words("NIE I W NA ZE SIE JEST TO CO JAK ALE TAK DO OD PO MÓJ MOJ TWÓJ TWOJ CZY")),
         ["sv"] = ("Swedish", Words("OCH ATT DET SOM JAG DU HAN HON VI ÄR AR INTE MED FÖR FOR PÅ PA DEN DETTA")),
         ["tr"] = ("Turkish", Words("VE BIR BU NE BEN SEN O DA DE GIBI IÇIN ICIN AMA ÇOK COK MI MÜ")),
-        ["da"] = ("Danish",  Words("OG ATT DET SOM JEG DU HAN HUN VI ER IKKE MED FOR PÅ PA DEN DETTE")),
+        ["da"] = ("Danish",  Words("OG AT DET SOM JEG DU HAN HUN VI ER IKKE MED FOR PÅ PA DEN DETTE")),
         ["no"] = ("Norwegian", Words("OG AT DET SOM JEG DU HAN HUN VI ER IKKE MED FOR PÅ PA DEN DETTE")),
     };
 

@@ -1674,14 +1674,16 @@ public sealed partial class CensorPipeline
             {
                 RunHistory.Default.Record(StepKind.Transcribe, features with { Engine = RunHistory.EngineKey(pass, device) }, stopwatch.Elapsed);
             }
+            // The ticker is stopped and awaited before Complete, so it cannot report after it.
+            ticker.Cancel();
+            await estimate;
             fileProgress.Complete(step);
             ShowProgress(item, fileProgress);
             return outcome;
         }
         finally
         {
-            // The ticker is stopped and awaited before the step returns, so it cannot report
-            // progress after Complete.
+            // On a failure too, the ticker is stopped and awaited before the step returns.
             ticker.Cancel();
             await estimate;
         }

@@ -138,8 +138,8 @@ public static class GuidedSpeech
     {
         int total = HitCollector.FromSubtitles(cues, SyncFit.Identity, options, Array.Empty<Hit>()).Count(hit => !hit.WholeCue);
         int spoken = hits.Hits.Count(hit => hit.Source == HitSource.Subtitle && !hit.WholeCue);
-        // Heard is the number of subtitle hits the audio did not confirm, and never drops below
-        // zero if more were confirmed than the subtitles give.
+        // Spoken counts the subtitle hits the audio did not confirm, so Heard is the number it
+        // confirmed, and never drops below zero.
         return (Math.Max(0, total - spoken), total);
     }
 

@@ -71,13 +71,14 @@ public sealed class WindowMap(IReadOnlyList<WindowMap.Piece> pieces, double join
             for (var index = 0; index < Pieces.Count; index++)
             {
                 var piece = Pieces[index];
-                if (piece.Source == source &&
-                    segment.Start < piece.JoinedEnd && segment.End > piece.JoinedStart)
+                if (segment.Start < piece.JoinedEnd && segment.End > piece.JoinedStart)
                     crossed.Add(index);
             }
             foreach (var index in crossed)
             {
                 var piece = Pieces[index];
+                // Pieces of another source count as crossed, but yield nothing here.
+                if (piece.Source != source) continue;
                 // A segment inside one piece keeps its own text. One that crosses pieces is
                 // rebuilt from the placed words of each piece, because its text cannot be split by
                 // time.
@@ -107,7 +108,7 @@ public sealed class WindowMap(IReadOnlyList<WindowMap.Piece> pieces, double join
             Segments = segments,
             Words = words,
             DurationSeconds = own.Count > 0
-                ? own[^1].SourceStart + own[^1].Length : 0,
+                ? own.Max(piece => piece.SourceStart + piece.Length) : 0,
             Truncated = joined.Truncated
         };
     }

@@ -52,9 +52,9 @@ public sealed class SubloaderService
             {
                 return new DownloadResult(false, null, false, "subloader-cli finished but wrote no subtitle file.");
             }
-            // The language is matched anywhere in the full path; with no match the newest file is
-            // taken.
-            var preferred = created.FirstOrDefault(file => file.Contains(preferredLanguage, StringComparison.OrdinalIgnoreCase)) ?? created[0];
+            // The language is matched in the file name after the video's name; with no match the
+            // newest file is taken.
+            var preferred = created.FirstOrDefault(file => Path.GetFileName(file)[stem.Length..].Contains(preferredLanguage, StringComparison.OrdinalIgnoreCase)) ?? created[0];
             return new DownloadResult(true, preferred, false, null);
         }
         catch (Exception ex)

@@ -39,12 +39,12 @@ public static class RemoteTranscriber
         }
 
         // Split the recording into windows no larger than the cap (a wav carries 32 kilobytes a second,
-        // so the limit is the cap minus that plus what the overlap adds), transcribe each with its
+        // so the limit is the cap minus that plus what the overlaps add), transcribe each with its
         // neighbours, and keep every result at its place in the recording.
         var samples = WaveFile.ReadMono16k(wavPath, out _);
         // 16 kHz mono 16-bit audio is 32,000 bytes a second, so a 25 MB cap gives (26,214,400 −
-        // 1,024) / 32,000 − 2 ≈ 817 seconds a window; never below 30 seconds, even for a tiny cap.
-        var chunkSeconds = Math.Max(30, (cap - 1024) / (2.0 * SampleRate) - OverlapSeconds);
+        // 1,024) / 32,000 − 2 × 2 ≈ 815 seconds a window; never below 30 seconds, even for a tiny cap.
+        var chunkSeconds = Math.Max(30, (cap - 1024) / (2.0 * SampleRate) - 2 * OverlapSeconds);
         var words = new List<PhononWord>();
         var segments = new List<PhononSegment>();
         var total = samples.Length / (double)SampleRate;
@@ -59,9 +59,9 @@ public static class RemoteTranscriber
             // The first window starts at zero; every later one reaches back by the overlap so a
             // word cut at the boundary is heard whole in the next request.
             var from = (int)(Math.Max(0, start - (index == 0 ? 0 : OverlapSeconds)) * SampleRate);
-            // The window's end is not extended forward, so only the next window's backward reach
-            // covers the seam.
-            var to = (int)Math.Min(samples.Length, (start + chunkSeconds) * SampleRate);
+            // The window's end reaches forward by the overlap too, so a word whose middle falls
+            // before the seam is heard whole by the window that keeps it.
+            var to = (int)Math.Min(samples.Length, (start + chunkSeconds + OverlapSeconds) * SampleRate);
             // Server timestamps are relative to the clip, so they are shifted by where the clip
             // begins in the recording.
             var offset = from / (double)SampleRate;

@@ -30,16 +30,15 @@ public static class SearchHighlight
 
         foreach (var word in words)
         {
-            // Matching is culture-aware and case-insensitive, so a match's length can differ from
-            // word.Length in some cultures.
-            var index = text.IndexOf(word, StringComparison.CurrentCultureIgnoreCase);
+            // Matching is ordinal and case-insensitive, so a match is always word.Length long.
+            var index = text.IndexOf(word, StringComparison.OrdinalIgnoreCase);
 
             while (index >= 0)
             {
                 highlighter.Ranges.Add(new TextRange { StartIndex = index, Length = word.Length });
                 // The search resumes after the match, so overlapping matches of one word are not
                 // marked; matches of different words can overlap.
-                index = text.IndexOf(word, index + word.Length, StringComparison.CurrentCultureIgnoreCase);
+                index = text.IndexOf(word, index + word.Length, StringComparison.OrdinalIgnoreCase);
             }
         }
 

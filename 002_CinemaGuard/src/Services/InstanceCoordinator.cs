@@ -31,7 +31,7 @@ public sealed class InstanceCoordinator : IDisposable
         // first copy holds it until Dispose.
         _mutex = new Mutex(true, @"Local\" + key, out var createdNew);
         IsFirstInstance = createdNew;
-        _pipeName = key + ".pipe";
+        _pipeName = PipeName(key);
 
         // Only the owner listens; a later copy just sends and exits, so it never starts a server
         // loop.
@@ -82,8 +82,11 @@ public sealed class InstanceCoordinator : IDisposable
 
         // Only the mutex's existence matters here; the handle is released straight away.
         mutex.Dispose();
-        return TrySend(key + ".pipe", lines);
+        return TrySend(PipeName(key), lines);
     }
+
+    /// <summary>Pipe names are machine-wide, so the pipe is scoped to this login session like the mutex.</summary>
+    private static string PipeName(string key) => $"{key}.{System.Diagnostics.Process.GetCurrentProcess().SessionId}.pipe";
 
     /// <summary>
     /// Windows only lets the foreground process hand its foreground right to another; without this the running

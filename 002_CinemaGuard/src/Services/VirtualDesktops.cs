@@ -76,7 +76,8 @@ public static partial class VirtualDesktops
         {
             // Only a 16-byte binary value is accepted, which is exactly what the Guid constructor
             // needs.
-            if (Registry.CurrentUser.OpenSubKey(path)?.GetValue("CurrentVirtualDesktop") is byte[] id && id.Length == 16)
+            using var key = Registry.CurrentUser.OpenSubKey(path);
+            if (key?.GetValue("CurrentVirtualDesktop") is byte[] id && id.Length == 16)
             {
                 return new Guid(id);
             }

@@ -347,10 +347,11 @@ public sealed partial class ModelsViewModel : ObservableObject
             do
             {
                 _rescan = false;
-                // Settings live on the UI thread: the background read only touches the disk.
+                // Settings live on the UI thread: the background read only touches the disk and a copy.
                 var hardware = Hardware;
                 var pairPass = SpeechService.Pass(SpeechCatalog.PhononEnglish, S);
-                var state = await Task.Run(() => ReadDisk(hardware, pairPass));
+                var settings = S.Clone();
+                var state = await Task.Run(() => ReadDisk(hardware, pairPass, settings));
                 _state = state;
                 // The first finished scan flips IsChecking off. Until then _state is null, so
                 // every Installed check answers false and rows hide their Download buttons.
@@ -371,7 +372,7 @@ public sealed partial class ModelsViewModel : ObservableObject
     }
 
     /// <summary>Which models and packs are on disk, how large the packs are, and what the pair runs on.</summary>
-    private DiskState ReadDisk(HardwareInfo hardware, SpeechPass pairPass)
+    private DiskState ReadDisk(HardwareInfo hardware, SpeechPass pairPass, AppSettings settings)
     {
         // Keys are ModelManager.ModelKey strings compared ordinally, the same way Installed looks
         // them up.
@@ -392,8 +393,8 @@ public sealed partial class ModelsViewModel : ObservableObject
             sizes[pack.Id] = _models.InstalledSize(pack);
         }
 
-        return new DiskState(models, packs, sizes, _locator.ResolveDocker(S) is not null,
-            _models.ExternalFermion, _speech.DeviceName(pairPass, S));
+        return new DiskState(models, packs, sizes, _locator.ResolveDocker(settings) is not null,
+            _models.ExternalFermion, _speech.DeviceName(pairPass, settings));
     }
 
     /// <summary>

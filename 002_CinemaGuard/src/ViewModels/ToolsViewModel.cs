@@ -241,9 +241,9 @@ public sealed partial class ToolsViewModel : ObservableObject
     /// </summary>
     public async Task RefreshAsync()
     {
-        // A call made while a check is running returns at once without checking again. This
-        // includes the calls from SetupAsync and from the Docker row's button.
-        if (IsChecking) return;
+        // A call made while a check is running does not check again: it waits for that check, so
+        // the caller (SetupAsync, the Docker row's button) reads its result.
+        if (IsChecking) { while (IsChecking) await Task.Delay(100); return; }
         IsChecking = true;
         RuntimeSummary = "Checking the tools…";
 
@@ -312,9 +312,9 @@ public sealed partial class ToolsViewModel : ObservableObject
             // The image only counts as missing while the Docker engine runs. With Docker stopped,
             // it adds nothing to the setup card, and the row offers Start Docker instead.
             GpuImageMissing = WantsGpu && check.DockerEngineRunning && !check.DockerImagePresent;
-            GpuImageState = GpuImageMissing
+            GpuImageState = check.DockerEngineRunning && !check.DockerImagePresent
                 ? "Not downloaded"
-                : check.DockerImagePresent ? "Ready" : "Docker Desktop is not running";
+                : check.DockerImagePresent ? "Ready" : docker.Found ? "Docker Desktop is not running" : "Docker is not installed";
 
             ShowSetupCard = FfmpegMissing || ModelMissing || GpuImageMissing;
 
