@@ -1,4 +1,3 @@
-using CinemaGuard.Core.Display;
 using CinemaGuard.Core.Intervals;
 using CinemaGuard.Core.Logging;
 using CinemaGuard.Core.Media;
