@@ -90,7 +90,7 @@ public partial class App : Application
 
         // This name must match the one HandOverForReview sends to, or a headless run could not
         // find the open window.
-        _instances = new InstanceCoordinator("CinemaGuard2.Instance");
+        _instances = new InstanceCoordinator(InstanceCoordinator.WindowKey);
         // A second copy passes on its paths, plus "--review" when asked, and exits before it
         // builds any view model or window.
         if (!_instances.IsFirstInstance)
@@ -131,7 +131,7 @@ public partial class App : Application
 
         // The "--review" flag is added to the end of the list. LaunchArguments.Parse reads it back
         // in the receiving copy.
-        if (InstanceCoordinator.SendToWindow("CinemaGuard2.Instance", paths.Append("--review")))
+        if (InstanceCoordinator.SendToWindow(InstanceCoordinator.WindowKey, paths.Append("--review")))
         {
             Log.Info($"Headless run: handed {paths.Count} file(s) to the open window for the review.");
             return;
@@ -185,7 +185,7 @@ public partial class App : Application
             var items = new List<MediaItem>();
             // Starts as "failed" so that any path that leaves without setting a code reports
             // failure. 2 means no input, and a finished run takes its code from the summary.
-            var exitCode = 3;   // failed
+            var exitCode = HeadlessExitCodes.Crashed;   // failed
             try
             {
                 var settings = Settings.Current;
@@ -224,7 +224,7 @@ public partial class App : Application
                 }
                 else
                 {
-                    exitCode = 2;   // no input
+                    exitCode = HeadlessExitCodes.NoFiles;   // no input
                     HeadlessReport.Write(items, TimeSpan.Zero,
                         "No video or audio files in the arguments.", exitCode, arguments.ReportPath);
                     Log.Info("Headless run: no video or audio files in the arguments.");
@@ -233,7 +233,7 @@ public partial class App : Application
             catch (Exception error)
             {
                 Log.Error("The headless run failed", error);
-                exitCode = 3;   // failed
+                exitCode = HeadlessExitCodes.Crashed;   // failed
                 HeadlessReport.Write(items, TimeSpan.Zero,
                     "The run failed: " + error.Message, exitCode, arguments.ReportPath);
             }

@@ -321,8 +321,8 @@ public static class Dialogs
                 using var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(60));
                 // An empty box falls back to the saved key, matching the placeholder text; the
                 // test sends upload size 0 so it is never split.
-                var key2 = string.IsNullOrEmpty(key.Password) ? current.ApiKey : key.Password;
-                result.Text = await RemoteTranscriber.TestAsync(new RemoteSpec(url.Text, model.Text, key2, 0, null), cancel.Token);
+                var apiKey = string.IsNullOrEmpty(key.Password) ? current.ApiKey : key.Password;
+                result.Text = await RemoteTranscriber.TestAsync(new RemoteSpec(url.Text, model.Text, apiKey, 0, null), cancel.Token);
             }
             catch (Exception error)
             {
@@ -457,8 +457,8 @@ public static class Dialogs
         else if (tracks.Count == 1) panel.Children.Add(new TextBlock { Text = tracks[0].Label, Style = muted, TextWrapping = TextWrapping.Wrap });
 
         // ten per cent into the film, where the talking is
-        var legacy = TimeSpan.FromMinutes(Math.Floor(durationSeconds / 10 / 60));
-        var start = new TextBox { Header = "Start at (h:mm:ss)", Text = legacy.ToString(@"h\:mm\:ss"), Width = 160, HorizontalAlignment = HorizontalAlignment.Left };
+        var suggestedStart = TimeSpan.FromMinutes(Math.Floor(durationSeconds / 10 / 60));
+        var start = new TextBox { Header = "Start at (h:mm:ss)", Text = suggestedStart.ToString(@"h\:mm\:ss"), Width = 160, HorizontalAlignment = HorizontalAlignment.Left };
         panel.Children.Add(start);
 
         var status = new TextBlock { Style = muted, TextWrapping = TextWrapping.Wrap };

@@ -63,8 +63,7 @@ public sealed partial class FilterPage : Page
             Text = string.Join(", ", spellings.Select(FilterCatalog.DisplayName)),
             TextWrapping = TextWrapping.Wrap,
         });
-        ToolTip tip = new() { Content = tipContent, MaxWidth = 460 };
-        return tip;
+        return new ToolTip { Content = tipContent, MaxWidth = 460 };
     }
 
     private void ToggleAllFull_Click(object sender, RoutedEventArgs e) => ToggleAll(_fullRows);
@@ -74,8 +73,8 @@ public sealed partial class FilterPage : Page
     {
         // If every row is already fully on, the click turns all of them off; otherwise (any row
         // off or partly on) it turns all of them on.
-        var anyOff = rows.All(row => row.IsFullyOn);
-        foreach (var row in rows) row.Set(!anyOff);
+        var allOn = rows.All(row => row.IsFullyOn);
+        foreach (var row in rows) row.Set(!allOn);
     }
 
     // ── Save ────────────────────────────────────────────────────
@@ -111,12 +110,12 @@ public sealed partial class FilterPage : Page
     private void ApplyCustomWords()
     {
         var familyWords = FilterCatalog.Roots.SelectMany(FilterCatalog.Associated).ToHashSet(StringComparer.Ordinal);
-        MergeFamilyWords(_settings.WordsFull, familyWords, FullCustom.Text);
-        MergeFamilyWords(_settings.WordsSingle, familyWords, SingleCustom.Text);
+        MergeCustomWords(_settings.WordsFull, familyWords, FullCustom.Text);
+        MergeCustomWords(_settings.WordsSingle, familyWords, SingleCustom.Text);
         _settings.Normalise();
     }
 
-    private static void MergeFamilyWords(List<string> merged, HashSet<string> familyWords, string customText)
+    private static void MergeCustomWords(List<string> merged, HashSet<string> familyWords, string customText)
     {
         // Only family spellings survive from the current list, so custom words that were deleted
         // from the text box drop out. The family checkboxes already changed this list directly,

@@ -500,11 +500,11 @@ public sealed partial class QueuePage : Page
             await Dialogs.MessageAsync(XamlRoot, "Listen to channels", error ?? "This file has no audio track.");
             return;
         }
-        var (track, sceneIndex) = ViewModel.ListenTracks(probe);
+        var (tracks, chosenTrack) = ViewModel.ListenTracks(probe);
         try
         {
-            await Dialogs.ListenToChannelsAsync(XamlRoot, target.FileName, track, sceneIndex, probe.DurationSeconds,
-                (ordinal, channel, start, token) => ViewModel.PrepareChannelClipAsync(target, ordinal, track.FirstOrDefault(t => t.Ordinal == ordinal)?.Channels ?? [], channel, start, token));
+            await Dialogs.ListenToChannelsAsync(XamlRoot, target.FileName, tracks, chosenTrack, probe.DurationSeconds,
+                (ordinal, channel, start, token) => ViewModel.PrepareChannelClipAsync(target, ordinal, tracks.FirstOrDefault(t => t.Ordinal == ordinal)?.Channels ?? [], channel, start, token));
         }
         finally
         {

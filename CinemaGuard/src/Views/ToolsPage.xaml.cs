@@ -54,7 +54,7 @@ public sealed partial class ToolsPage : Page
         // The sender is disabled by hand for the whole run, so a second click cannot start another
         // setup while one is in progress; the finally block re-enables it even if SetupAsync
         // throws.
-        if (sender is Button b) b.IsEnabled = false;
+        if (sender is Button button) button.IsEnabled = false;
         try
         {
             var ok = await ViewModel.SetupAsync();
@@ -72,7 +72,7 @@ public sealed partial class ToolsPage : Page
         }
         finally
         {
-            if (sender is Button b2) b2.IsEnabled = true;
+            if (sender is Button again) again.IsEnabled = true;
         }
     }
 
@@ -206,10 +206,10 @@ public sealed partial class ToolsPage : Page
 
         // Nothing is saved until the user confirms, because saving replaces the current settings
         // as a whole.
-        var preview = await Dialogs.ConfirmAsync(XamlRoot, "Import these settings?",
+        var confirmed = await Dialogs.ConfirmAsync(XamlRoot, "Import these settings?",
             (result.Summary ?? "The old settings were read.") + "\n\nThis replaces your current settings.",
             "Import", "Cancel");
-        if (!preview) return;
+        if (!confirmed) return;
 
         App.Settings.SaveAs(result.Settings);
         Show(InfoBarSeverity.Success, "Settings imported", result.Summary ?? "Done.");
