@@ -521,10 +521,10 @@ public sealed partial class MainViewModel : ObservableObject
             return false;
         }
 
-        var settings = Settings.Validate();
-        if (settings.Count > 0)
+        var errors = Settings.Validate();
+        if (errors.Count > 0)
         {
-            ShowSummary("Check the settings", string.Join(" ", settings), InfoBarSeverity.Error);
+            ShowSummary("Check the settings", string.Join(" ", errors), InfoBarSeverity.Error);
             return false;
         }
 
@@ -558,10 +558,10 @@ public sealed partial class MainViewModel : ObservableObject
             var token = _cancellation.Token;
             // A snapshot is handed to the background run, so edits made in Settings during the run
             // do not change it part-way.
-            var settings2 = Settings.Clone();
+            var snapshot = Settings.Clone();
             // The token is passed to Task.Run as well, so a Stop before the run is scheduled also
             // ends in the cancelled branch.
-            var summary = await Task.Run(() => _queueRunner.RunAsync(TakeNext, settings2, token, scanOnly), token);
+            var summary = await Task.Run(() => _queueRunner.RunAsync(TakeNext, snapshot, token, scanOnly), token);
             StatusText = summary.Describe();
             if (scanOnly && summary.Scanned > 0)
             {
@@ -807,9 +807,8 @@ public sealed partial class MainViewModel : ObservableObject
                     if (!probeResult.Success) throw new Exception("FFprobe could not read the file.");
 
                     var probe = MediaProbeParser.Parse(probeResult.StdOut, item.InputPath);
-                    string? problem = null;
                     var track = StreamSelector.SelectSubtitle(
-                        probe, Settings.PreferredLanguage, out problem);
+                        probe, Settings.PreferredLanguage, out var problem);
                     if (track is null) throw new Exception(problem ?? "No text subtitle track was found.");
 
                     // An existing subtitle is never overwritten: the extraction is

@@ -351,8 +351,7 @@ public sealed partial class ModelsViewModel : ObservableObject
                 var hardware = Hardware;
                 var pairPass = SpeechService.Pass(SpeechCatalog.PhononEnglish, S);
                 var settings = S.Clone();
-                var state = await Task.Run(() => ReadDisk(hardware, pairPass, settings));
-                _state = state;
+                _state = await Task.Run(() => ReadDisk(hardware, pairPass, settings));
                 // The first finished scan flips IsChecking off. Until then _state is null, so
                 // every Installed check answers false and rows hide their Download buttons.
                 IsReady = true;
@@ -445,7 +444,7 @@ public sealed partial class ModelsViewModel : ObservableObject
         // The device is added only after a scan, because PairDevice comes from it.
         var device = _state is null ? "" : $" · {_state.PairDevice}";
         row.Description = "Two passes: English first, then multilingual to catch what it missed and spot foreign dialogue" + device;
-        row.IsSelected = S.SpeechModel == "pair-phonon-2.5";
+        row.IsSelected = S.SpeechModel == SpeechCatalog.PairId;
         // The recommended badge disappears once the pair is the active choice.
         row.IsRecommended = !row.IsSelected;
         row.ShowGpuSwitch = dockerGpu && row.IsSelected;
@@ -462,7 +461,7 @@ public sealed partial class ModelsViewModel : ObservableObject
         row.Description = configured
             ? S.RemoteUrl + (string.IsNullOrWhiteSpace(S.RemoteModel) ? "" : " · " + S.RemoteModel)
             : "fermion serve on a GPU machine, or OpenAI / Groq with word timestamps";
-        row.IsSelected = S.SpeechModel == "remote";
+        row.IsSelected = S.SpeechModel == SpeechCatalog.RemoteId;
         row.IsInstalled = true;        // Nothing to download or remove: the server does the work and keeps its own files.
         row.IsDownloading = false;
         row.ShowDownload = false;
@@ -753,7 +752,7 @@ public sealed partial class ModelsViewModel : ObservableObject
 
     public void DownloadCurrentChoice()
     {
-        var row = S.SpeechModel == "pair-phonon-2.5"
+        var row = S.SpeechModel == SpeechCatalog.PairId
             ? PairRow
             : AllRows.FirstOrDefault(r => r.Model?.Id == S.SpeechModel &&
                 r.Variant?.Id == S.SpeechVariants.GetValueOrDefault(r.Model.Id, r.Model.DefaultVariant.Id));
@@ -789,8 +788,8 @@ public sealed partial class ModelsViewModel : ObservableObject
     {
         S.SpeechModel = row.Kind switch
         {
-            ModelRowKind.Pair => "pair-phonon-2.5",
-            ModelRowKind.Remote => "remote",
+            ModelRowKind.Pair => SpeechCatalog.PairId,
+            ModelRowKind.Remote => SpeechCatalog.RemoteId,
             _ => row.Model!.Id,
         };
         // Pair and remote rows carry no model, so the saved variants stay untouched.
@@ -933,7 +932,7 @@ public sealed partial class ModelsViewModel : ObservableObject
         if (apiKey is not null)
             S.RemoteApiKeyProtected = RemoteTranscriber.Protect(apiKey);
         // An empty URL is saved but never selected, so the current model keeps running.
-        if (select && S.RemoteUrl.Length > 0) S.SpeechModel = "remote";
+        if (select && S.RemoteUrl.Length > 0) S.SpeechModel = SpeechCatalog.RemoteId;
         _settings.Save();
         Refresh();
     }

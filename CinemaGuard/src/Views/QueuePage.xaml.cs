@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Cinema_Guard.ViewModels;
 using CinemaGuard.Core.Media;
 using CinemaGuard.Core.Pipeline;
+using CinemaGuard.Core.Speech;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -261,7 +262,7 @@ public sealed partial class QueuePage : Page
         {
             // For a remote model there is nothing to download, so the original text, which points
             // to the Models page, is kept as it is.
-            bool remote = App.Settings.Current.SpeechModel == "remote";
+            bool remote = App.Settings.Current.SpeechModel == SpeechCatalog.RemoteId;
             string message = remote
                 ? missing
                 : missing.Replace(" Open Models to download it.", string.Empty) + " Download it now? Start the queue again once it has finished.";
