@@ -14,7 +14,7 @@ public sealed partial class CensorPipeline
     /// video, the best text track inside the video. Tracks are used only with Extract subtitles
     /// ticked. Null cues and "None" when there are none.
     /// </summary>
-    private async Task<(List<Cue>?, string Source, string? Detail)> LoadSubtitlesAsync(MediaItem item, MediaProbe probe, AppSettings settings, string ffmpeg, WorkFolder work, CancellationToken cancellationToken)
+    private async Task<(List<Cue>? Cues, string Source, string? Detail)> LoadSubtitlesAsync(MediaItem item, MediaProbe probe, AppSettings settings, string ffmpeg, WorkFolder work, CancellationToken cancellationToken)
     {
         if (!string.IsNullOrWhiteSpace(item.CustomSubtitlePath) && File.Exists(item.CustomSubtitlePath)
             && TryReadSubtitleFile(item.CustomSubtitlePath) is { } selected)

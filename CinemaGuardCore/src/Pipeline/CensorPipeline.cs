@@ -21,7 +21,7 @@ public sealed partial class CensorPipeline
 {
     private readonly IProcessRunner _runner;
     private readonly ToolLocator _locator;
-    private readonly CinemaGuard.Core.Speech.SpeechService _speech;
+    private readonly SpeechService _speech;
     private readonly EmbeddedSubtitleExtractor _extractor;
 
     private const string AudioStep = "audio";
@@ -32,7 +32,7 @@ public sealed partial class CensorPipeline
     private const string ChannelsAudioStep = "channels-audio";
     private const string ChannelsStep = "channels";
 
-    public CensorPipeline(IProcessRunner runner, ToolLocator locator, CinemaGuard.Core.Speech.SpeechService speech)
+    public CensorPipeline(IProcessRunner runner, ToolLocator locator, SpeechService speech)
     {
         _runner = runner;
         _locator = locator;
@@ -199,9 +199,9 @@ public sealed partial class CensorPipeline
         using var work = WorkFolder.Create(settings.KeepWorkFiles);
         SetStatus(item, "Looking for subtitles");
         var loaded = await LoadSubtitlesAsync(item, probe, settings, ffmpeg, work, cancellationToken);
-        List<Cue>? subtitleCues = loaded.Item1;
-        item.SubtitleSource = loaded.Item2;
-        item.SubtitleDetail = loaded.Item3;
+        List<Cue>? subtitleCues = loaded.Cues;
+        item.SubtitleSource = loaded.Source;
+        item.SubtitleDetail = loaded.Detail;
         item.RunDetails = new List<string>();
 
         PhononResult? english = null;
@@ -725,7 +725,7 @@ public sealed partial class CensorPipeline
     private void PlanCensoring(FileProgress fileProgress, AppSettings settings, AudioSelection audio, StepFeatures features)
     {
         fileProgress.Plan(EncodeStep, ExpectedEncodeSeconds(features, true));
-        fileProgress.Plan(CheckStep, 3);
+        fileProgress.Plan(CheckStep, StepEstimates.CheckOutput);
         IReadOnlyList<string> channels = settings.MuteVocalsOnly ? VocalsChannels(audio) : Array.Empty<string>();
         if (channels.Count == 0)
         {
@@ -878,7 +878,7 @@ public sealed partial class CensorPipeline
         var windows = GuidedSpeech.ForSubtitles(subtitleCues, HitCollectorOptions.From(settings), probe.DurationSeconds, GuidedSpeech.PadSeconds(settings));
         // When the windows cover more than 70% of the film, transcribing only around the
         // subtitles' words would save little, so the whole film is transcribed.
-        if (probe.DurationSeconds > 0 && GuidedSpeech.Covered(windows) > 0.7 * probe.DurationSeconds)
+        if (probe.DurationSeconds > 0 && GuidedSpeech.Covered(windows) > GuidedSpeech.MostOfTheFilm * probe.DurationSeconds)
         {
             Log.Info(item.Stem + ": the subtitles' words are spread over most of the film, so the whole film is transcribed.");
             return null;
@@ -1264,7 +1264,7 @@ public sealed partial class CensorPipeline
                 if (transcripts.TryGetValue(channel, out var transcript))
                 {
                     var heardHits = HitCollector.FromTranscript(
-                        StretchedWords.Trim(transcript, HitSource.English, subtitleCues, hits.CaptionFit ?? hits.Fit).Item1,
+                        StretchedWords.Trim(transcript, HitSource.English, subtitleCues, hits.CaptionFit ?? hits.Fit).Transcript,
                         HitSource.English,
                         options);
                     var dropped = new List<SubtitleConfirmation.Dropped>();

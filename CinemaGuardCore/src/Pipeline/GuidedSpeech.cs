@@ -137,10 +137,10 @@ public static class GuidedSpeech
     public static (int Heard, int Total) Coverage(HitSet hits, IReadOnlyList<Cue> cues, HitCollectorOptions options)
     {
         int total = HitCollector.FromSubtitles(cues, SyncFit.Identity, options, Array.Empty<Hit>()).Count(hit => !hit.WholeCue);
-        int spoken = hits.Hits.Count(hit => hit.Source == HitSource.Subtitle && !hit.WholeCue);
-        // Spoken counts the subtitle hits the audio did not confirm, so Heard is the number it
+        int unheard = hits.Hits.Count(hit => hit.Source == HitSource.Subtitle && !hit.WholeCue);
+        // Unheard counts the subtitle hits the audio did not confirm, so Heard is the number it
         // confirmed, and never drops below zero.
-        return (Math.Max(0, total - spoken), total);
+        return (Math.Max(0, total - unheard), total);
     }
 
     public static bool LooksOutOfSync(int heard, int total) =>
@@ -167,7 +167,7 @@ public static class GuidedSpeech
     /// any two windows and each piece of the map naming the source it came from.
     /// </summary>
     public static WindowMap WriteJoined(
-        IReadOnlyList<(string? Path, MonoWavReader Source, IReadOnlyList<AudioWindow> Windows)> sources,
+        IReadOnlyList<(string? Name, MonoWavReader Source, IReadOnlyList<AudioWindow> Windows)> sources,
         string targetPath)
     {
         // With no sources the file takes 16000 Hz, giving a header with no data.
@@ -200,7 +200,7 @@ public static class GuidedSpeech
             // Data size, also set at the end.
             writer.Write(0);
 
-            foreach ((string? path, MonoWavReader source, IReadOnlyList<AudioWindow> windows) in sources)
+            foreach ((string? name, MonoWavReader source, IReadOnlyList<AudioWindow> windows) in sources)
             {
                 foreach (AudioWindow window in windows)
                 {
@@ -243,7 +243,7 @@ public static class GuidedSpeech
                         continue;
 
                     total += written;
-                    pieces.Add(new WindowMap.Piece(joinedStart, (double)written / rate, window.Start, path));
+                    pieces.Add(new WindowMap.Piece(joinedStart, (double)written / rate, window.Start, name));
                 }
             }
 

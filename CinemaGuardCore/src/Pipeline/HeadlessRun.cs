@@ -160,10 +160,10 @@ public sealed class HeadlessProgress
 /// </summary>
 public sealed class HeadlessCancellation : IDisposable
 {
-    private readonly System.Threading.EventWaitHandle? _event;
-    private readonly System.Threading.RegisteredWaitHandle? _wait;
+    private readonly EventWaitHandle? _event;
+    private readonly RegisteredWaitHandle? _wait;
 
-    private HeadlessCancellation(System.Threading.EventWaitHandle? handle, System.Threading.RegisteredWaitHandle? wait)
+    private HeadlessCancellation(EventWaitHandle? handle, RegisteredWaitHandle? wait)
     {
         _event = handle;
         _wait = wait;
@@ -177,8 +177,8 @@ public sealed class HeadlessCancellation : IDisposable
         {
             // With a manual-reset event, a signal set before the watch begins stays set and still
             // triggers the callback.
-            var handle = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, eventName);
-            var wait = System.Threading.ThreadPool.RegisterWaitForSingleObject(
+            var handle = new EventWaitHandle(false, EventResetMode.ManualReset, eventName);
+            var wait = ThreadPool.RegisterWaitForSingleObject(
                 handle,
                 (_, _) =>
                 {
@@ -188,7 +188,7 @@ public sealed class HeadlessCancellation : IDisposable
                     try { cancellation.Cancel(); }
                     catch (ObjectDisposedException) { }
                 },
-                state: null, millisecondsTimeOutInterval: -1, executeOnlyOnce: true);
+                state: null, millisecondsTimeOutInterval: Timeout.Infinite, executeOnlyOnce: true);
             return new HeadlessCancellation(handle, wait);
         }
         catch (Exception exception)
@@ -224,7 +224,7 @@ public static class HeadlessRuns
             // Ownership is never taken; holding the mutex open is enough for TryOpenExisting in
             // another process to find it. The returned object must be disposed, which ends the
             // mark.
-            return new System.Threading.Mutex(initiallyOwned: false, Name);
+            return new Mutex(initiallyOwned: false, Name);
         }
         catch (Exception exception)
         {
@@ -239,7 +239,7 @@ public static class HeadlessRuns
         {
             // The mutex is only opened to see whether it exists and is closed at once, so this
             // check never keeps a run marked.
-            if (!System.Threading.Mutex.TryOpenExisting(Name, out var mutex)) return false;
+            if (!Mutex.TryOpenExisting(Name, out var mutex)) return false;
             mutex.Dispose();
             return true;
         }
