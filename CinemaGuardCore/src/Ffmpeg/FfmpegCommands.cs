@@ -21,7 +21,7 @@ public static class FfmpegCommands
 
     public static IReadOnlyList<string> ExtractAudio16k(string inputPath, int audioOrdinal, DownmixMode downmix, string? channelLayout, string targetPath)
     {
-        var chosen = new List<string>
+        var arguments = new List<string>
         {
             "-hide_banner", "-nostdin", "-y", "-progress", "pipe:1", "-nostats",
             "-i", inputPath, "-map", $"0:a:{audioOrdinal}", "-vn", "-sn", "-dn"
@@ -30,17 +30,17 @@ public static class FfmpegCommands
         // used.
         if (downmix == DownmixMode.CenterWeighted && ChannelLayouts.HasFrontCenter(channelLayout))
         {
-            chosen.Add("-af");
+            arguments.Add("-af");
             // An unknown layout still has front center here, so FC alone is assumed.
-            chosen.Add(CenterWeightedFilter(ChannelLayouts.ChannelsFor(channelLayout) ?? ["FC"]));
+            arguments.Add(CenterWeightedFilter(ChannelLayouts.ChannelsFor(channelLayout) ?? ["FC"]));
         }
         else
         {
-            chosen.Add("-ac");
-            chosen.Add("1");
+            arguments.Add("-ac");
+            arguments.Add("1");
         }
-        chosen.AddRange(["-ar", "16000", "-c:a", "pcm_s16le", targetPath]);
-        return chosen;
+        arguments.AddRange(["-ar", "16000", "-c:a", "pcm_s16le", targetPath]);
+        return arguments;
     }
 
     /// <summary>One input read feeding one 16 kHz mono WAV per channel, each scaled by the evaluation gain.</summary>
@@ -50,20 +50,20 @@ public static class FfmpegCommands
         // Invariant culture keeps the decimal point a dot whatever the system locale, so the value
         // parses as a filter number, e.g. 1.5 becomes "1.5".
         var volume = gain.ToString("0.0", CultureInfo.InvariantCulture);
-        var chosen = new List<string>
+        var arguments = new List<string>
         {
             "-hide_banner", "-nostdin", "-y", "-progress", "pipe:1", "-nostats", "-i", inputPath
         };
-        chosen.Add("-filter_complex");
-        chosen.Add(SplitGraph(audioOrdinal,
+        arguments.Add("-filter_complex");
+        arguments.Add(SplitGraph(audioOrdinal,
             channels.Select(c => $"pan=mono|c0={c.Pan},volume={volume}").ToList()));
         // Output labels o0, o1 and so on come from SplitGraph in the same order as channels, so
         // each target gets its own channel.
         for (var i = 0; i < channels.Count; i++)
         {
-            chosen.AddRange(["-map", $"[o{i}]", "-ar", "16000", "-c:a", "pcm_s16le", channels[i].Target]);
+            arguments.AddRange(["-map", $"[o{i}]", "-ar", "16000", "-c:a", "pcm_s16le", channels[i].Target]);
         }
-        return chosen;
+        return arguments;
     }
 
     /// <summary>One stereo WAV per channel from a window of the source, starting at <paramref name="startSeconds"/>, played back as-is.</summary>
@@ -72,14 +72,14 @@ public static class FfmpegCommands
         double startSeconds, double seconds)
     {
         // Placing -ss and -t before -i seeks the input, so only the window is read.
-        var chosen = new List<string>
+        var arguments = new List<string>
         {
             "-hide_banner", "-nostdin", "-y",
             "-ss", startSeconds.ToString("0.###", CultureInfo.InvariantCulture),
             "-t", seconds.ToString("0.###", CultureInfo.InvariantCulture),
             "-i", inputPath
         };
-        chosen.AddRange([
+        arguments.AddRange([
             "-filter_complex", SplitGraph(audioOrdinal,
                 channels.Select(c => c.Pan is null
                     ? "aformat=channel_layouts=stereo"
@@ -87,9 +87,9 @@ public static class FfmpegCommands
         ]);
         for (var i = 0; i < channels.Count; i++)
         {
-            chosen.AddRange(["-map", $"[o{i}]", "-c:a", "pcm_s16le", channels[i].Target]);
+            arguments.AddRange(["-map", $"[o{i}]", "-c:a", "pcm_s16le", channels[i].Target]);
         }
-        return chosen;
+        return arguments;
     }
 
     /// <summary>Fans one input stream into several filter chains — the whole-file channel comparison in a single read.</summary>
@@ -117,8 +117,8 @@ public static class FfmpegCommands
     public static IReadOnlyList<string> ChannelPreview(
         string inputPath, int audioOrdinal, string? channel, double startSeconds, double seconds, string targetPath)
     {
-        var chosen = new List<string>();
-        chosen.AddRange(
+        var arguments = new List<string>();
+        arguments.AddRange(
         [
             "-hide_banner",
             "-nostdin",
@@ -131,11 +131,11 @@ public static class FfmpegCommands
             "-sn",
             "-dn"
         ]);
-        chosen.AddRange(channel is null
+        arguments.AddRange(channel is null
             ? ["-ac", "2"]
             : ["-af", $"pan=stereo|c0={channel}|c1={channel}"]);
-        chosen.AddRange(["-c:a", "pcm_s16le", targetPath]);
-        return [.. chosen];
+        arguments.AddRange(["-c:a", "pcm_s16le", targetPath]);
+        return [.. arguments];
     }
 
     public static IReadOnlyList<string> ExtractSubtitle(string inputPath, int streamIndex, string targetPath) =>

@@ -90,19 +90,19 @@ public static class HitCollector
         var transcriptHits = new List<Hit>();
 
         // Transcript-derived fit, built BEFORE the trim.
-        var transScenes = !partialTranscript && english != null && subtitleCues != null && subtitleCues.Count > 0
+        var sceneFit = !partialTranscript && english != null && subtitleCues != null && subtitleCues.Count > 0
             ? SubtitleAligner.Fit(subtitleCues, english) : SyncFit.Identity;
-        var passedWords = new List<TrimmedWord>();
+        var trimmedWords = new List<TrimmedWord>();
         if (english != null)
         {
-            (english, var trimmed) = StretchedWords.Trim(english, HitSource.English, subtitleCues, transScenes);
-            passedWords.AddRange(trimmed);
+            (english, var trimmed) = StretchedWords.Trim(english, HitSource.English, subtitleCues, sceneFit);
+            trimmedWords.AddRange(trimmed);
             transcriptHits.AddRange(FromTranscript(english, HitSource.English, options));
         }
         if (multilingual != null)
         {
-            (multilingual, var trimmed) = StretchedWords.Trim(multilingual, HitSource.Multilingual, subtitleCues, transScenes);
-            passedWords.AddRange(trimmed);
+            (multilingual, var trimmed) = StretchedWords.Trim(multilingual, HitSource.Multilingual, subtitleCues, sceneFit);
+            trimmedWords.AddRange(trimmed);
             transcriptHits.AddRange(FromTranscript(multilingual, HitSource.Multilingual, options));
         }
         var dismissed = new List<SubtitleConfirmation.Dropped>();
@@ -118,10 +118,10 @@ public static class HitCollector
                 // On-screen confirmation runs before line-count matching, so the count
                 // reconciliation only sees hits that survived it.
                 if (trustSubtitlesOnScreen)
-                    transcriptHits = SubtitleConfirmation.OnScreen(transcriptHits, subtitleCues, transScenes, options, dismissed);
+                    transcriptHits = SubtitleConfirmation.OnScreen(transcriptHits, subtitleCues, sceneFit, options, dismissed);
                 if (matchSubtitleCounts)
                     transcriptHits = SubtitleConfirmation.MatchLineCounts(transcriptHits, subtitleCues, options,
-                        1.0, dismissed, transScenes, true);
+                        SubtitleConfirmation.FullReachSeconds, dismissed, sceneFit, true);
             }
         }
         hits.AddRange(transcriptHits);
@@ -132,7 +132,7 @@ public static class HitCollector
         {
             // Cue hits follow the transcript fit only when alignment is on; otherwise they keep
             // their own timing via the identity fit.
-            fit = transScenes;
+            fit = sceneFit;
             alignment = WordAligner.Align(subtitleCues, english);
         }
 
@@ -145,7 +145,7 @@ public static class HitCollector
             hits.AddRange(FromLegacyOneWord(legacyOneWordCues, options));
 
         var ranges = BuildRanges(hits, duration, audioOffset);
-        return new HitSet(hits, ranges, fit, alignment, passedWords, transScenes, dismissed);
+        return new HitSet(hits, ranges, fit, alignment, trimmedWords, sceneFit, dismissed);
     }
 
     // ---------------------------------------------------------------- transcript hits
@@ -198,7 +198,7 @@ public static class HitCollector
             // Masked text is checked on the raw word, not the normalised form, which may strip the
             // mask characters.
             if (Subtitles.SwearMatcher.HasMaskedWord(word.Text))
-                hits.Add(new Hit(word.Start - wordPadBefore, word.End + wordPadAfter, "MASKED", HitSource.Masked, false));
+                hits.Add(new Hit(word.Start - wordPadBefore, word.End + wordPadAfter, Subtitles.SwearMatcher.MaskedLabel, HitSource.Masked, false));
         }
 
         return hits;
@@ -333,7 +333,7 @@ public static class HitCollector
         // spoken moment, not its padded start.
         if (transcriptHits.Any(h =>
                 Math.Abs(h.Start - spoken) <= SnapWindowSeconds &&
-                (string.Equals(h.Label, label, StringComparison.Ordinal) || label == "MASKED")))
+                (string.Equals(h.Label, label, StringComparison.Ordinal) || label == Subtitles.SwearMatcher.MaskedLabel)))
             return;
 
         hits.Add(new Hit(start, end, label, HitSource.Subtitle, false));

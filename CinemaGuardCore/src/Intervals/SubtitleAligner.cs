@@ -236,8 +236,8 @@ public static class SubtitleAligner
             .Select(ratio =>
             {
                 // The unit ratio reuses the cues as they are rather than copying them.
-                var rate = ratio == 1.0 ? cues : Moved(cues, ratio, 0.0);
-                var fit = FitAnyOffset(rate, transcript, longestOffset);
+                var scaled = ratio == 1.0 ? cues : Moved(cues, ratio, 0.0);
+                var fit = FitAnyOffset(scaled, transcript, longestOffset);
                 // Scaled times are ratio·t, so the map becomes (s·ratio)·t + i. With ratio 25/24
                 // and s = 1.0 the slope is about 1.0417. The intercept is unchanged because Moved
                 // adds no offset here.

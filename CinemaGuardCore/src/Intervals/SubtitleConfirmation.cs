@@ -87,10 +87,10 @@ public static class SubtitleConfirmation
             // 20/40 × 2 = 11 s.
             double At(WordMatch match) => start + (match.Index + match.Length / 2.0) / formatted.Length * (end - start);
             foreach (var match in SwearMatcher.Find(formatted, toSay)) occurrences.Add((start, end, At(match), match.Entry, false));
-            foreach (var match in SwearMatcher.FindMasked(formatted)) occurrences.Add((start, end, At(match), "MASKED", true));
+            foreach (var match in SwearMatcher.FindMasked(formatted)) occurrences.Add((start, end, At(match), SwearMatcher.MaskedLabel, true));
         }
 
-        var counts = new List<(int Hit, int Line, double Gap, double Mid, bool Masked)>();
+        var pairs = new List<(int Hit, int Line, double Gap, double Mid, bool Masked)>();
         for (var h = 0; h < transcriptHits.Count; h++)
         {
             var hit = transcriptHits[h];
@@ -106,7 +106,7 @@ public static class SubtitleConfirmation
                 // nearer edges.
                 var gap = Math.Max(0, Math.Max(occurrence.Start - to, from - occurrence.End));
                 if (gap > reachSeconds) continue;
-                counts.Add((h, l, gap, Math.Abs((from + to) / 2 - occurrence.At), occurrence.Masked));
+                pairs.Add((h, l, gap, Math.Abs((from + to) / 2 - occurrence.At), occurrence.Masked));
             }
         }
 
@@ -117,7 +117,7 @@ public static class SubtitleConfirmation
         var used = new HashSet<(HitSource Source, int Line)>();
         // Greedy assignment in this order means a hit that could take two occurrences takes the
         // closest, leaving the other free for a neighbouring hit of the same source.
-        foreach (var (h, l, _, _, _) in counts.OrderBy(p => p.Gap).ThenBy(p => p.Masked).ThenBy(p => p.Mid))
+        foreach (var (h, l, _, _, _) in pairs.OrderBy(p => p.Gap).ThenBy(p => p.Masked).ThenBy(p => p.Mid))
         {
             var source = transcriptHits[h].Source;
             // The vote key includes the source, so one written occurrence can confirm an English
@@ -129,7 +129,7 @@ public static class SubtitleConfirmation
 
         // Hits with any candidate occurrence, spent or not; only these count as having had a line
         // near them.
-        var counted = counts.Select(pair => pair.Hit).ToHashSet();
+        var counted = pairs.Select(pair => pair.Hit).ToHashSet();
         var kept = new List<Hit>(transcriptHits.Count);
         for (var h = 0; h < transcriptHits.Count; h++)
         {

@@ -79,12 +79,12 @@ public static class WordAligner
             // A heard word's span is divided evenly among its units; a word from 1.0 to 1.6 s
             // expanded into two units gives 1.0–1.3 and 1.3–1.6. Max avoids division by zero when
             // a word has no units.
-            var unitStart = (word.End - word.Start) / Math.Max(1, units.Count);
+            var unitLength = (word.End - word.Start) / Math.Max(1, units.Count);
             for (var i = 0; i < units.Count; i++)
             {
                 heardKeys.Add(units[i]);
-                heardStarts.Add(word.Start + unitStart * i);
-                heardEnds.Add(word.Start + unitStart * (i + 1));
+                heardStarts.Add(word.Start + unitLength * i);
+                heardEnds.Add(word.Start + unitLength * (i + 1));
             }
         }
         if (displayKeys.Count == 0 || heardKeys.Count == 0) return null;
@@ -178,7 +178,7 @@ public static class WordAligner
         }
     }
 
-    private static List<(int ai, int bj, int size)> Anchors(
+    private static List<(int ai, int bj, int length)> Anchors(
         string[] a,
         int aFrom,
         int aTo,

@@ -137,7 +137,7 @@ public static partial class CueBuilder
             string upperTrimmed = upper.TrimEnd();
             // A break at a preferred mark costs nothing, and any other costs 4. Thus a preferred
             // break wins unless it makes the lines more than 4 characters more uneven.
-            int breakCost = upperTrimmed.Length > 0 && "\u002C\u003B\u003A".Contains(upperTrimmed[^1]) ? 0 : 4;
+            int breakCost = upperTrimmed.Length > 0 && ",;:".Contains(upperTrimmed[^1]) ? 0 : 4;
             int cost = Math.Abs(upper.Length - lower.Length) + breakCost;
             // Strict comparison keeps the earliest cut on a tie.
             if (best is null || cost < best.Value.Cost)

@@ -1286,7 +1286,7 @@ public sealed partial class CensorPipeline
                             }
                             if (settings.MatchSubtitleWordCounts)
                             {
-                                heardHits = SubtitleConfirmation.MatchLineCounts(heardHits, subtitleCues, options, 1d, dropped, fit, true);
+                                heardHits = SubtitleConfirmation.MatchLineCounts(heardHits, subtitleCues, options, SubtitleConfirmation.FullReachSeconds, dropped, fit, true);
                             }
                         }
                     }
