@@ -127,10 +127,10 @@ public static class ToolDownloader
         await Downloader.DownloadAsync(FfmpegUrl, archive, total, sha256, bytes =>
         {
             // Sizes are decimal megabytes: 85,400,000 bytes shows as "85 MB".
-            string size = total > 0
+            string status = total > 0
                 ? $"Downloading FFmpeg: {bytes / 1_000_000.0:0} of {total / 1_000_000.0:0} MB"
                 : $"Downloading FFmpeg: {bytes / 1_000_000.0:0} MB";
-            progress?.Report(new ToolProgress(bytes, total, size));
+            progress?.Report(new ToolProgress(bytes, total, status));
         }, cancellationToken);
 
         // Total 0 gives Percent 0, which marks the unpacking step as having no measurable

@@ -54,11 +54,11 @@ public sealed partial class ToolLocator
     /// </summary>
     public async Task<FfmpegChoice> FindSupportedFfmpegAsync(AppSettings settings, CancellationToken cancellationToken = default)
     {
-        var explicit_ = Resolve(settings.FfmpegPath, "ffmpeg.exe");
+        var configured = Resolve(settings.FfmpegPath, "ffmpeg.exe");
         // An explicit setting is the only candidate, even when it turns out too old; nothing on
         // PATH is used in its place.
-        IEnumerable<string?> candidates = explicit_ is not null
-            ? [explicit_]
+        IEnumerable<string?> candidates = configured is not null
+            ? [configured]
             : [
                 FindLocalFfmpeg(),
                 .. FindAllOnPath("ffmpeg"),
@@ -137,8 +137,8 @@ public sealed partial class ToolLocator
             var minor = int.Parse(build.Groups[2].Value);
             // For example "libavutil  59. 39.100" gives 59 and 39, which passes, while 59.38 is
             // reported as too old.
-            var oldEnough = major < 59 || (major == 59 && minor < 39);
-            return (full, oldEnough ? $"FFmpeg {full} is older than 7.1, which is required" : null);
+            var tooOld = major < 59 || (major == 59 && minor < 39);
+            return (full, tooOld ? $"FFmpeg {full} is older than 7.1, which is required" : null);
         }
 
         // Neither pattern matched, so the version is unknown and still counts as a problem.
@@ -156,9 +156,9 @@ public sealed partial class ToolLocator
 
     public string? ResolveFfprobe(AppSettings settings, string? ffmpeg)
     {
-        var explicit_ = Resolve(settings.FfprobePath, "ffprobe.exe");
-        if (explicit_ is not null)
-            return explicit_;
+        var configured = Resolve(settings.FfprobePath, "ffprobe.exe");
+        if (configured is not null)
+            return configured;
 
         // FFprobe from the same folder as the FFmpeg we found is preferred,
         // so both come from the same build.
@@ -262,7 +262,7 @@ public sealed partial class ToolLocator
             // FFprobe is looked for beside the chosen FFmpeg, so it waits for that choice.
             return await CheckVersionAsync("ffprobe", "FFprobe", ResolveFfprobe(settings, choice.Path), ["-version"], true, cancellationToken);
         }, status => status);
-        var docker = Progress(() => CheckDockerAsync(ResolveDocker(settings), settings, cancellationToken), result => result.Item1);
+        var docker = Progress(() => CheckDockerAsync(ResolveDocker(settings), settings, cancellationToken), result => result.Status);
         var fermionTask = Progress(() =>
             {
                 var configured = ResolveFermion(settings);
@@ -276,25 +276,23 @@ public sealed partial class ToolLocator
                     installed,
                     false,
                     installed ? SpeechPaths.PhononRuntime : null,
-                    installed ? "fermion 0.2.15" : null,
+                    installed ? "fermion " + FermionVersion : null,
                     installed ? null : "Not downloaded (Models page)"));
             },
             status => status);
         var subloaderTask = Progress(() => CheckVersionAsync("subloader", "Subloader", ResolveSubloader(settings), ["--version"], false, cancellationToken), status => status);
 
         var dockerStatus = await docker;
-        List<ToolStatus> statuses;
-        List<ToolStatus> checks = new(5);
-        checks.Add(await ffmpegTask);
-        checks.Add(await ffprobeTask);
-        checks.Add(dockerStatus.Item1);
-        checks.Add(await fermionTask);
-        checks.Add(await subloaderTask);
-        statuses = checks;
+        List<ToolStatus> statuses = new(5);
+        statuses.Add(await ffmpegTask);
+        statuses.Add(await ffprobeTask);
+        statuses.Add(dockerStatus.Status);
+        statuses.Add(await fermionTask);
+        statuses.Add(await subloaderTask);
 
         // Docker counts as ready only when the CLI was found and the engine answered.
-        var dockerReady = dockerStatus.Item1.Ready && dockerStatus.Item2;
-        var imageReady = dockerStatus.Item3;
+        var dockerReady = dockerStatus.Status.Ready && dockerStatus.EngineReady;
+        var imageReady = dockerStatus.ImageReady;
         var fermionReady = statuses.First(t => t.Key == "fermion").Ready;
         PhononRuntimeMode effective = settings.PhononRuntime switch
         {
@@ -311,7 +309,7 @@ public sealed partial class ToolLocator
             dockerReady && imageReady || fermionReady,
             effective,
             DateTimeOffset.Now,
-            dockerStatus.Item2);
+            dockerStatus.EngineReady);
     }
 
     /// <returns>The tool status, whether the Docker engine is running, and whether the Phonon image exists.</returns>
