@@ -4,11 +4,15 @@ using System.Globalization;
 using System.Text.Json;
 using CinemaGuard.Core;
 using CinemaGuard.Core.Ffmpeg;
+using CinemaGuard.Core.Intervals;
 using CinemaGuard.Core.Logging;
 using CinemaGuard.Core.Media;
+using CinemaGuard.Core.Phonon;
 using CinemaGuard.Core.Pipeline;
 using CinemaGuard.Core.Settings;
 using CinemaGuard.Core.Sources;
+using CinemaGuard.Core.Speech;
+using CinemaGuard.Core.Subtitles;
 using CinemaGuard.Core.Tools;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -39,17 +43,17 @@ public sealed partial class MainViewModel : ObservableObject
     private CancellationTokenSource? _cancellation;
     private bool _scanRound;
     private bool _reviewedRound;
-    private readonly CinemaGuard.Core.Speech.SpeechService _speech;
-    private readonly CinemaGuard.Core.Phonon.PhononService _phonon;
-    private readonly CinemaGuard.Core.Phonon.DockerImagePuller _puller;
+    private readonly SpeechService _speech;
+    private readonly PhononService _phonon;
+    private readonly DockerImagePuller _puller;
 
     public MainViewModel(QueueRunner queueRunner, CensorPipeline pipeline,
         SettingsService settingsService, ToolLocator locator, IProcessRunner runner,
         SubloaderService subloader, EmbeddedSubtitleExtractor extractor,
         Cinema_Guard.Services.UpdateService updates,
-        CinemaGuard.Core.Speech.SpeechService speech,
-        CinemaGuard.Core.Phonon.PhononService phonon,
-        CinemaGuard.Core.Phonon.DockerImagePuller puller)
+        SpeechService speech,
+        PhononService phonon,
+        DockerImagePuller puller)
     {
         _updates = updates;
         _speech = speech;
@@ -103,7 +107,7 @@ public sealed partial class MainViewModel : ObservableObject
     // says what is missing for the speech passes, or null when nothing is.
     public string? MissingSpeechModel()
     {
-        var plan = CinemaGuard.Core.Speech.SpeechService.Plan(Settings);
+        var plan = SpeechService.Plan(Settings);
         // Speech models only matter when some file generates subtitles and has no transcript
         // cached under the primary pass's key.
         var needsGeneration = Items.Any(item => item.GenerateSubtitles
@@ -1005,8 +1009,8 @@ public sealed partial class MainViewModel : ObservableObject
 
         // No run in front of this file yet: show what the subtitles alone contain. The same
         // collector the run uses is used, so what is shown here is what the subtitles give.
-        var options = CinemaGuard.Core.Intervals.HitCollectorOptions.From(Settings);
-        List<CinemaGuard.Core.Subtitles.Cue>? subtitle = null;
+        var options = HitCollectorOptions.From(Settings);
+        List<Cue>? subtitle = null;
         // Subtitle sources are tried in this order, and the first file that exists and reads
         // without error wins. An unreadable one is logged and the next is tried.
         foreach (var subtitlePath in new[]
@@ -1017,7 +1021,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (string.IsNullOrWhiteSpace(subtitlePath) || !File.Exists(subtitlePath)) continue;
             try
             {
-                subtitle = CinemaGuard.Core.Subtitles.SubtitleReader.ReadFile(subtitlePath).Cues;
+                subtitle = SubtitleReader.ReadFile(subtitlePath).Cues;
                 break;
             }
             catch (Exception error)
@@ -1027,13 +1031,13 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         // There are no speech results before a run, so only the subtitles are collected.
-        var set = CinemaGuard.Core.Intervals.HitCollector.Collect(options,
+        var set = HitCollector.Collect(options,
             item.Probe?.DurationSeconds ?? 0, 0, null, null, subtitle, null,
             false, false, false, 2d, false);
         return BuildPeek(item, set);
     });
 
-    private static PeekContent BuildPeek(MediaItem item, CinemaGuard.Core.Intervals.HitSet set)
+    private static PeekContent BuildPeek(MediaItem item, HitSet set)
     {
         // One row per matched word, the most frequent first, with the first few times it
         // is heard, so that a long list of hits stays a short scroll.
@@ -1085,7 +1089,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             try
             {
-                var saved = JsonSerializer.Deserialize<List<CinemaGuard.Core.Phonon.ForeignSpan>>(
+                var saved = JsonSerializer.Deserialize<List<ForeignSpan>>(
                     File.ReadAllText(target.Item.LanguageReportPath),
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (saved is not null) spans = saved;
@@ -1229,7 +1233,7 @@ public sealed partial class MainViewModel : ObservableObject
                 cancellationToken);
             if (!needed) return;
 
-            var (_, tag) = CinemaGuard.Core.Phonon.DockerImages.Split(image);
+            var (_, tag) = DockerImages.Split(image);
             // Posted to the UI thread, because the await may resume on a worker thread.
             _dispatcher.TryEnqueue(() => ShowGpuNotice("GPU image needed",
                 $"Phonon is set to use your graphics card, but its GPU image ({tag}) is not downloaded yet, so it runs on the CPU. It is several GB and downloads once. To stay on the CPU, turn Phonon's GPU switch off on the Models page.",

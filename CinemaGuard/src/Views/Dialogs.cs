@@ -490,7 +490,7 @@ public static class Dialogs
 
         Grid Row(int ordinal, string? channel)
         {
-            var label = channel == null ? "The whole track" : CinemaGuard.Core.Media.ChannelLayouts.Describe(channel);
+            var label = channel == null ? "The whole track" : ChannelLayouts.Describe(channel);
             var grid = new Grid { ColumnSpacing = 12 };
             grid.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
