@@ -7,7 +7,7 @@ namespace CinemaGuard.Core.Intervals;
 /// were not aligned).</param>
 /// <param name="Alignment">The subtitle's words laid against the transcript's — null when the run
 /// did not align subtitles.</param>
-/// <param name="Trimmed">Every word the stretch pre-pass passed.</param>
+/// <param name="Trimmed">Every word the stretch pre-pass cut back.</param>
 /// <param name="CaptionFit">The transcript-derived scene fit, identity when there was none.</param>
 /// <param name="Dropped">The transcript hits the subtitle confirmation dismissed.</param>
 public sealed record HitSet(
@@ -279,7 +279,7 @@ public static class HitCollector
     }
 
     /// <summary>Emit one hit for a swear word inside a cue. Placement:
-    /// 1. An span from <paramref name="alignment"/>: exact spans padded like word hits, estimated
+    /// 1. A span from <paramref name="alignment"/>: exact spans padded like word hits, estimated
     ///    ones bounded by the gap around them.
     /// 2. Else an estimate by the word's position within the line, mapped through the fit.
     /// A span shorter than <see cref="MinimumWordSeconds"/> is widened around its middle. Nothing is

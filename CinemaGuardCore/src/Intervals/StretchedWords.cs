@@ -67,12 +67,12 @@ public static class StretchedWords
 
             // Of all captions whose span, widened by the leeway, holds the word's start, the
             // latest ending one wins; Max over nullable yields null when none match.
-            var cue = captions
+            var latestEnd = captions
                 .Where(c => c.Start - CaptionLeewaySeconds <= word.Start && word.Start <= c.End + CaptionLeewaySeconds)
                 .Max(new Func<(double Start, double End), double?>(c => c.End));
             double end;
             string reason;
-            if (cue is { } ended)
+            if (latestEnd is { } ended)
             {
                 // A word ending within the leeway after its caption is left alone even though it
                 // exceeds its plausible length.

@@ -162,10 +162,10 @@ public static class SubtitleAligner
             }
         }
 
-        var lines = Solve(anchors);
-        if (!lines.Accepted)
+        var fit = Solve(anchors);
+        if (!fit.Accepted)
         {
-            return lines;
+            return fit;
         }
 
         // Where the slope moves the anchors by at least NoDriftSeconds over their span, the drift is
@@ -173,20 +173,20 @@ public static class SubtitleAligner
         var span = anchors.Max(a => a.Estimate) - anchors.Min(a => a.Estimate);
         // A slope of 1.0001 over a 3600 s span moves the anchors 0.36 s, which is enough to keep
         // the drift.
-        if (Math.Abs(lines.Slope - 1.0) * span >= NoDriftSeconds)
+        if (Math.Abs(fit.Slope - 1.0) * span >= NoDriftSeconds)
         {
-            return lines;
+            return fit;
         }
 
         // Otherwise the title is taken as a pure offset: the median gap of the anchors that agree
         // with the fit.
-        var gap = anchors
-            .Where(a => Math.Abs(lines.Map(a.Estimate) - a.Match) <= OutlierResidual)
+        var gaps = anchors
+            .Where(a => Math.Abs(fit.Map(a.Estimate) - a.Match) <= OutlierResidual)
             .Select(a => a.Match - a.Estimate)
             .OrderBy(gap => gap)
             .ToList();
         // Index Count / 2 takes the upper median when the count is even.
-        return lines with { Slope = 1.0, Intercept = gap[gap.Count / 2] };
+        return fit with { Slope = 1.0, Intercept = gaps[gaps.Count / 2] };
     }
 
     // Fits a line through the anchors, dropping outliers for up to five rounds, and accepts it only

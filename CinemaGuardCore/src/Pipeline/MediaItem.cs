@@ -46,8 +46,8 @@ public sealed class MediaItem
     /// each keeps its own file -- switching models must not hand one the other's leftovers.</summary>
     public string CachePathFor(string cacheKey) => cacheKey switch
     {
-        "phonon-2.5-en" => EnglishCachePath,
-        "phonon-2.5" => MultilingualCachePath,
+        PhononModels.English => EnglishCachePath,
+        PhononModels.Multilingual => MultilingualCachePath,
         _ => TranscriptCachePath,
     };
 

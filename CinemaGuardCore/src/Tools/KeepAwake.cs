@@ -1,8 +1,5 @@
-using System.IO.Compression;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using CinemaGuard.Core.Logging;
-using CinemaGuard.Core.Speech;
 
 namespace CinemaGuard.Core.Tools;
 
