@@ -492,7 +492,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe",
+            Process.Start(new ProcessStartInfo("explorer.exe",
                 $"/select,\"{item.Item.InputPath}\"") { UseShellExecute = true });
         }
         catch (Exception error)
@@ -1033,7 +1033,7 @@ public sealed partial class MainViewModel : ObservableObject
         // There are no speech results before a run, so only the subtitles are collected.
         var set = HitCollector.Collect(options,
             item.Probe?.DurationSeconds ?? 0, 0, null, null, subtitle, null,
-            false, false, false, 2d, false);
+            false);
         return BuildPeek(item, set);
     });
 
