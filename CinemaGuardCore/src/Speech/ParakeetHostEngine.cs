@@ -166,12 +166,12 @@ internal sealed class ParakeetHostEngine : IDisposable
                 : (i + 1 < stamps.Length ? offset + stamps[i + 1] : Math.Min(spanEnd, start + 0.2));
             // The very first piece always starts a word, so there is a previous word to append to
             // afterwards.
-            var continues = piece.StartsWith(' ') || piece.StartsWith('▁') || words.Count == 0;
+            var startsWord = piece.StartsWith(' ') || piece.StartsWith('▁') || words.Count == 0;
             var clean = piece.Replace('▁', ' ').Trim();
             if (clean.Length == 0) continue;
             // Pieces that do not start a word, and word-starting punctuation pieces,
             // join the previous word.
-            if (continues && !(clean.All(char.IsPunctuation) && words.Count > 0))
+            if (startsWord && !(clean.All(char.IsPunctuation) && words.Count > 0))
             {
                 words.Add(new PhononWord { Start = start, End = end, Text = clean });
                 continue;

@@ -60,12 +60,12 @@ internal static class PhononRuntimeInstaller
             job.Status = "Downloading PyTorch (about 250 MB)";
             raise();
             await RunAsync(runner, interpreter, ["-m", "pip", "install", "--no-warn-script-location",
-                "torch==2.15.0", "--index-url", "https://download.pytorch.org/whl/cpu"], token, "PyTorch");
+                "torch==" + EnginePacks.TorchVersion, "--index-url", "https://download.pytorch.org/whl/cpu"], token, "PyTorch");
 
             job.Status = "Downloading the Phonon engine";
             raise();
             await RunAsync(runner, interpreter, ["-m", "pip", "install", "--no-warn-script-location",
-                "fermion-research==0.2.15"], token, "the Phonon engine");
+                "fermion-research==" + EnginePacks.FermionVersion], token, "the Phonon engine");
 
             job.Status = "Checking the engine";
             raise();
@@ -81,9 +81,9 @@ internal static class PhononRuntimeInstaller
                 JsonSerializer.Serialize(new
                 {
                     id = pack.Id,
-                    python = "3.13.17",
-                    torch = "2.15.0",
-                    fermion = "0.2.15",
+                    python = EnginePacks.PythonVersion,
+                    torch = EnginePacks.TorchVersion,
+                    fermion = EnginePacks.FermionVersion,
                     installedAt = DateTimeOffset.Now
                 }), token);
         }

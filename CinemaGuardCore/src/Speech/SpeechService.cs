@@ -31,10 +31,10 @@ public sealed class SpeechService
     {
         // "remote" is a reserved setting value, not a catalog id; the pass carries no model or
         // variant, so later code must check Remote before touching Model.
-        if (settings.SpeechModel == "remote")
+        if (settings.SpeechModel == SpeechCatalog.RemoteId)
             return new SpeechPlan([new SpeechPass(null, null, false, Remote(settings))]);
 
-        var legacyPair = settings.SpeechModel == "pair-phonon-2.5";
+        var legacyPair = settings.SpeechModel == SpeechCatalog.PairId;
         // The legacy pair id and any id the catalog no longer knows both fall back to the English
         // and multilingual Phonon pair, so a stale setting still yields a runnable plan.
         if (legacyPair || SpeechCatalog.Find(settings.SpeechModel) is null)
@@ -64,7 +64,7 @@ public sealed class SpeechService
     /// <summary>One line for Settings and the result: what transcribes the audio.</summary>
     public string Describe(AppSettings settings, bool shortForm = false)
     {
-        if (settings.SpeechModel == "remote")
+        if (settings.SpeechModel == SpeechCatalog.RemoteId)
             return string.IsNullOrWhiteSpace(settings.RemoteUrl)
                 ? "Your server (not set up)"
                 : "Server · " + HostOf(settings.RemoteUrl);
