@@ -312,7 +312,7 @@ public sealed partial class ModelsViewModel : ObservableObject
             Engines.Add(new EngineRowViewModel(pack));
     }
 
-    public System.Collections.Generic.IEnumerable<ModelRowViewModel> AllRows => Sections.SelectMany(s => s.Rows);
+    public IEnumerable<ModelRowViewModel> AllRows => Sections.SelectMany(s => s.Rows);
 
     public bool IsChecking => !IsReady;
 

@@ -318,7 +318,7 @@ public static class Dialogs
             {
                 // The test gives up after 60 seconds; the cancellation then surfaces as an
                 // exception and is reported as a failed connection.
-                using var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(60));
+                using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(60));
                 // An empty box falls back to the saved key, matching the placeholder text; the
                 // test sends upload size 0 so it is never split.
                 var apiKey = string.IsNullOrEmpty(key.Password) ? current.ApiKey : key.Password;
@@ -433,13 +433,13 @@ public static class Dialogs
         XamlRoot root, string fileName,
         IReadOnlyList<ListenTrack> tracks, int chosenTrack,
         double durationSeconds,
-        Func<int, string?, double, System.Threading.CancellationToken, Task<string?>> prepare)
+        Func<int, string?, double, CancellationToken, Task<string?>> prepare)
     {
         var muted = (Style)Application.Current.Resources["MutedStyle"];
         var panel = new StackPanel { Spacing = 12, MinWidth = 460, MaxWidth = 520 };
 
         var player = new Windows.Media.Playback.MediaPlayer();
-        var cancel = new System.Threading.CancellationTokenSource();
+        var cancel = new CancellationTokenSource();
         Button? playing = null;
 
         panel.Children.Add(new TextBlock
@@ -579,14 +579,14 @@ public static class Dialogs
     /// <summary>Tick the findings to mute, listen to the few seconds around one, then save.</summary>
     public static async Task<bool> ReviewWordsAsync(
         XamlRoot root, string fileName, IReadOnlyList<WordOccurrence> occurrences,
-        Func<double, double, System.Threading.CancellationToken, Task<string?>> prepare)
+        Func<double, double, CancellationToken, Task<string?>> prepare)
     {
         var muted = (Style)Application.Current.Resources["MutedStyle"];
         var secondary = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"];
         var panel = new StackPanel { Spacing = 10, MinWidth = 620 };
 
         var player = new Windows.Media.Playback.MediaPlayer();
-        var cancel = new System.Threading.CancellationTokenSource();
+        var cancel = new CancellationTokenSource();
 
         panel.Children.Add(new TextBlock
         {

@@ -25,7 +25,7 @@ public static class RemoteTranscriber
     // word only belongs to the window in which its middle falls, so nothing is dropped or counted twice.
     private const double OverlapSeconds = 2.0;
 
-    public static async System.Threading.Tasks.Task<PhononResult> TranscribeAsync(
+    public static async Task<PhononResult> TranscribeAsync(
         RemoteSpec spec, string wavPath, Action<string>? status, CancellationToken cancellationToken)
     {
         var fileLength = new FileInfo(wavPath).Length;
@@ -82,7 +82,7 @@ public static class RemoteTranscriber
     /// Sends a short generated tone and reports whether the server answered with timestamps. Used by the
     /// settings page so the first real use does not also discover a bad key or an unreachable endpoint.
     /// </summary>
-    public static async System.Threading.Tasks.Task<string> TestAsync(RemoteSpec spec, CancellationToken cancellationToken)
+    public static async Task<string> TestAsync(RemoteSpec spec, CancellationToken cancellationToken)
     {
         // Five seconds at 16 kHz; only the second second carries a quiet 440 Hz tone, the rest is
         // silence.

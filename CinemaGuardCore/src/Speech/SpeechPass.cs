@@ -5,7 +5,7 @@ public sealed record SpeechPass(SpeechModelInfo Model, ModelVariant Variant, boo
 {
     /// <summary>The remote's cache key, else the model's id, with the variant's id for all but Phonon.</summary>
     public string CacheKey =>
-        Remote?.CacheKey ?? (Model.Family == Speech.SpeechFamily.Phonon ? Model.Id : Model.Id + "/" + Variant.Id);
+        Remote?.CacheKey ?? (Model.Family == SpeechFamily.Phonon ? Model.Id : Model.Id + "/" + Variant.Id);
 
     /// <summary>The engine's name as shown to the user.</summary>
     public string DisplayName => Remote is null ? Model.Name : "your server";

@@ -29,8 +29,8 @@ internal sealed class WhisperHostEngine : IDisposable
         if (!string.IsNullOrEmpty(request.RuntimeFolder))
         {
             // The library is looked up three folders above the runtime folder, as one whisper.dll.
-            RuntimeOptions.LibraryPath = System.IO.Path.Combine(
-                System.IO.Path.GetFullPath(System.IO.Path.Combine(request.RuntimeFolder, "..", "..", "..")),
+            RuntimeOptions.LibraryPath = Path.Combine(
+                Path.GetFullPath(Path.Combine(request.RuntimeFolder, "..", "..", "..")),
                 "whisper.dll");
         }
         // Each GPU runtime falls back to the CPU, and the CPU build without AVX comes last everywhere.
